@@ -171,7 +171,7 @@ namespace EASendMail
 
             ByteCursor po = lineStart.Copy();
             ByteCursor oEnd = ByteCursor.Advance(source, data.Length);
-            while (ByteCursor.op_LessThan(po , oEnd))
+            while (po < oEnd)
             {
                 if(po.Value == '\r' || po.Value == '\n')
                 {
@@ -226,7 +226,7 @@ namespace EASendMail
 		        if(ByteCursor.CompareBytes(oBuf , sKey, (int)sKey.Length ) == 0)
 		        {
 			        list[i] = line;
-			        oOut = oBuf.Bytes;
+			        oOut = oBuf.Buffer;
 		        }
 	        }
 
@@ -272,7 +272,7 @@ namespace EASendMail
             ByteCursor iLen = ByteCursor.Advance(source.Copy(), len);
             if (mode == CanonicalizationMode.Relaxed)
             {
-                for (; ByteCursor.op_LessThan(iad , iLen);iad = ByteCursor.Next(iad))
+                for (; iad < iLen;iad = ByteCursor.Next(iad))
                 {
                     if (iad.Value != ' ' && iad.Value != '\t')
                     {
@@ -310,7 +310,7 @@ namespace EASendMail
 
             output.Clear();
             ByteBuffer pendingLines = new ByteBuffer();
-            while (ByteCursor.op_LessThan(iad , iEndBuf))
+            while (iad < iEndBuf)
             {
                 if(iad.Value == '\r' || iad.Value == '\n')
                 {
@@ -468,7 +468,7 @@ namespace EASendMail
             ByteBuffer pendingLines = new ByteBuffer();
 
             bool isFoludAndUnfold = false;
-            while (ByteCursor.op_LessThan(iad , iEndBuf))
+            while (iad < iEndBuf)
             {
                 if(iad.Value == '\r' || iad.Value == '\n')
                 {

@@ -33,8 +33,8 @@ namespace EASendMail
         // Time structure
         public struct FileTime
         {
-            public UInt32 LowDateTime;
-            public UInt32 HighDateTime;
+            public UInt32 dwLowDateTime;
+            public UInt32 dwHighDateTime;
         };
 
         public struct AlgorithmIdentifier

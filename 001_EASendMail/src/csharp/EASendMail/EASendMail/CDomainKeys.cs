@@ -417,7 +417,7 @@ namespace EASendMail
 			// skip UTF-8 byte order mark
 			if (oHeaders.Length > 3 && oHeaders.ByteAt(0) == 0xEF && oHeaders.ByteAt(1) == 0xBB && oHeaders.ByteAt(2) == 0xBF)
 			{
-				oHeaders = ByteCursor.Skip(oHeaders, 3);
+				oHeaders = ByteCursor.Advance(oHeaders, 3);
 			}
 
 			MimeUtils.ReadHeaderByName(oHeaders, "dk_s" + strDKIMid, ref strSelector, ref start, ref end);

@@ -929,7 +929,7 @@ internal sealed class MimeUtils {
 
     public static string DecodeEncodedWords(ByteCursor input, string type, ref string charsetName)
     {
-        if (input.adx == 0)
+        if (input.Length == 0)
         {
             return "";
         }
@@ -937,28 +937,28 @@ internal sealed class MimeUtils {
         charsetName = type;
 
         ByteCursor asd_idx = input.Copy();
-        byte[] decoded = new byte[asd_idx.adx];
+        byte[] decoded = new byte[asd_idx.Length];
         ByteCursor idx = null;
         int len = 0;
         bool isEncoded = true;
 
-        if (ByteCursor.cx(asd_idx, "=?") == null)
+        if (ByteCursor.Find(asd_idx, "=?") == null)
         {
             isEncoded = false;
         }
 
-        while (!asd_idx.ads)
+        while (!asd_idx.IsEnd)
         {
-            if (asd_idx.adv == 13)
+            if (asd_idx.Value == 13)
             {
-                asd_idx = ByteCursor.cj(asd_idx);
-                if (asd_idx.adv == 10)
+                asd_idx = ByteCursor.Next(asd_idx);
+                if (asd_idx.Value == 10)
                 {
-                    asd_idx = ByteCursor.cj(asd_idx);
+                    asd_idx = ByteCursor.Next(asd_idx);
 
-                    if (asd_idx.adv == ' ' || asd_idx.adv == '\t')
+                    if (asd_idx.Value == ' ' || asd_idx.Value == '\t')
                     {
-                        asd_idx = ByteCursor.cj(asd_idx);
+                        asd_idx = ByteCursor.Next(asd_idx);
                         if (!isEncoded)
                         {
                             decoded[len] = 32;
@@ -967,12 +967,12 @@ internal sealed class MimeUtils {
                     }
                 }
             }
-            else if (asd_idx.adv == 10)
+            else if (asd_idx.Value == 10)
             {
-                asd_idx = ByteCursor.cj(asd_idx);
-                if (asd_idx.adv == ' ' || asd_idx.adv == '\t')
+                asd_idx = ByteCursor.Next(asd_idx);
+                if (asd_idx.Value == ' ' || asd_idx.Value == '\t')
                 {
-                    asd_idx = ByteCursor.cj(asd_idx);
+                    asd_idx = ByteCursor.Next(asd_idx);
                     if (!isEncoded)
                     {
                         decoded[len] = 32;
@@ -982,9 +982,9 @@ internal sealed class MimeUtils {
             }
             else
             {
-                decoded[len] = asd_idx.adv;
+                decoded[len] = asd_idx.Value;
                 len = len + 1;
-                asd_idx = ByteCursor.cj(asd_idx);
+                asd_idx = ByteCursor.Next(asd_idx);
             }
         }
 
@@ -1021,13 +1021,13 @@ internal sealed class MimeUtils {
 
         byte[] unEncodedBytes = null;
         
-        while ((asd_idx = ByteCursor.cx(nnPtr_idx, "=?")) != null)
+        while ((asd_idx = ByteCursor.Find(nnPtr_idx, "=?")) != null)
         {
-            int a = ByteCursor.cm(asd_idx, nnPtr_idx);
+            int a = ByteCursor.Distance(asd_idx, nnPtr_idx);
             if (a > 0)
             {
                 //a unencoded char and word
-                string unencodedBlock = dec.GetString(nnPtr_idx.Buffer, nnPtr_idx.adu, a);
+                string unencodedBlock = dec.GetString(nnPtr_idx.Buffer, nnPtr_idx.Offset, a);
                 string t = unencodedBlock.Trim("\t ".ToCharArray());
                 if (t.Length > 0)
                 {
@@ -1040,16 +1040,16 @@ internal sealed class MimeUtils {
                 }
             }
 
-            asd_idx = ByteCursor.ck(asd_idx, "=?".Length);
+            asd_idx = ByteCursor.Advance(asd_idx, "=?".Length);
             idx = asd_idx.IndexOf((byte)'?');
 
             if (idx == null)
                 break;
 
             //encoding
-            string charset = dec.GetString(asd_idx.Buffer, asd_idx.adu, ByteCursor.cm(idx, asd_idx));
+            string charset = dec.GetString(asd_idx.Buffer, asd_idx.Offset, ByteCursor.Distance(idx, asd_idx));
 
-            idx = ByteCursor.cj(idx);
+            idx = ByteCursor.Next(idx);
             if (charsetName.Length > 0 && unEncodedBytes != null && string.Compare(charsetName, charset, true) != 0)
             {
                 sb.Append(dec.GetString(unEncodedBytes, 0, unEncodedBytes.Length));
@@ -1070,30 +1070,30 @@ internal sealed class MimeUtils {
             
             bool fromBase64 = false;
 
-            if (idx.adw == 'b')
+            if (idx.LowerValue == 'b')
                 fromBase64 = false;
-            else if (idx.adw == 'q')
+            else if (idx.LowerValue == 'q')
                 fromBase64 = true;
             else
                 break;
 
-            idx = ByteCursor.cj(idx);
+            idx = ByteCursor.Next(idx);
 
-            if (idx.adv != '?')
+            if (idx.Value != '?')
                 break;
 
-            idx = ByteCursor.cj(idx);
+            idx = ByteCursor.Next(idx);
 
             asd_idx = idx.Copy();
 
-            idx = ByteCursor.cx(asd_idx, "?=");
+            idx = ByteCursor.Find(asd_idx, "?=");
             if (idx == null)
                 break;
 
-            if (ByteCursor.cm(idx, asd_idx) > 0)
+            if (ByteCursor.Distance(idx, asd_idx) > 0)
             {
-                byte[] buffer = new byte[ByteCursor.cm(idx, asd_idx)];
-                Buffer.BlockCopy(asd_idx.Buffer, asd_idx.adu, buffer, 0, ByteCursor.cm(idx, asd_idx));
+                byte[] buffer = new byte[ByteCursor.Distance(idx, asd_idx)];
+                Buffer.BlockCopy(asd_idx.Buffer, asd_idx.Offset, buffer, 0, ByteCursor.Distance(idx, asd_idx));
 
                 if (fromBase64)
                 {
@@ -1139,7 +1139,7 @@ internal sealed class MimeUtils {
                 }
             }            
 
-            asd_idx = ByteCursor.ck(idx, "?=".Length);
+            asd_idx = ByteCursor.Advance(idx, "?=".Length);
             nnPtr_idx = asd_idx.Copy();
         }            
 
@@ -1149,9 +1149,9 @@ internal sealed class MimeUtils {
             unEncodedBytes = null;
         }
 
-        if (!nnPtr_idx.ads)
+        if (!nnPtr_idx.IsEnd)
         {
-            string tmp = dec.GetString(nnPtr_idx.Buffer, nnPtr_idx.adu, nnPtr_idx.adx);
+            string tmp = dec.GetString(nnPtr_idx.Buffer, nnPtr_idx.Offset, nnPtr_idx.Length);
             string t = tmp.Trim("\t ".ToCharArray());
             if (t.Length > 0)
             {
@@ -1200,18 +1200,18 @@ internal sealed class MimeUtils {
     	int cnt = 0;
 
     	ByteCursor ptrSrc = (ByteCursor)input;
-    	ptrSrc = ByteCursor.ck(ptrSrc, offset);
+    	ptrSrc = ByteCursor.Advance(ptrSrc, offset);
     	ByteCursor ptrEnd = ptrSrc.Copy();
-    	ptrEnd = ByteCursor.ck(ptrEnd, length);
+    	ptrEnd = ByteCursor.Advance(ptrEnd, length);
 
-    	while (ptrSrc.adu != ptrEnd.adu)
+    	while (ptrSrc.Offset != ptrEnd.Offset)
     	{
     		byte[] bytes = new byte[4];
     		cnt = 0;
     		do
     		{
-    			byte c = ptrSrc.ci();
-    			ptrSrc = ByteCursor.cj(ptrSrc);
+    			byte c = ptrSrc.Value;
+    			ptrSrc = ByteCursor.Next(ptrSrc);
 
     			if (c == '`')
     			{
@@ -1220,8 +1220,8 @@ internal sealed class MimeUtils {
     			}
     			else if (c == '\r' || c == '\n')
     			{
-    				ptrSrc = ByteCursor.cj(ptrSrc);
-    				if (ptrSrc.ci() == 0)
+    				ptrSrc = ByteCursor.Next(ptrSrc);
+    				if (ptrSrc.Value == 0)
     					break;
 
     				escape = 0;
@@ -2295,7 +2295,7 @@ internal sealed class MimeUtils {
     public static bool GetMainHeaderValue(ByteCursor nnPtr_input, ref string strValue)
     {
         strValue = "";
-        if (nnPtr_input.cd())
+        if (nnPtr_input.IsEmpty())
         {
             return false;
         }
@@ -2311,7 +2311,7 @@ internal sealed class MimeUtils {
         }
         else
         {
-            strValue = nnPtr_input.ToString(ByteCursor.cm(nnPtr_idx, nnPtr_input));
+            strValue = nnPtr_input.ToString(ByteCursor.Distance(nnPtr_idx, nnPtr_input));
         }
 
         strValue = strValue.Trim(" \r\n\t;".ToCharArray());
@@ -2323,7 +2323,7 @@ internal sealed class MimeUtils {
     public static bool GetParameterValue(ByteCursor nnPtr_input, string strKey, ref string strValue)
     {
         strValue = "";
-        if (nnPtr_input.cd() || strKey.Length == 0)
+        if (nnPtr_input.IsEmpty() || strKey.Length == 0)
         {
             return false;
         }
@@ -2332,7 +2332,7 @@ internal sealed class MimeUtils {
 
         ByteCursor nnPtr_source_idx = nnPtr_input.Copy();
 
-        if (nnPtr_source_idx.adx == 0)
+        if (nnPtr_source_idx.Length == 0)
             return false;
 
         while (true)
@@ -2346,42 +2346,42 @@ internal sealed class MimeUtils {
 
             nnPtr_source_idx = nnPtr_idx;
 
-            while (nnPtr_source_idx.adv == ' ' || nnPtr_source_idx.adv == ';' || nnPtr_source_idx.adv == '\t' || nnPtr_source_idx.adv == '\r' || nnPtr_source_idx.adv == '\n')
+            while (nnPtr_source_idx.Value == ' ' || nnPtr_source_idx.Value == ';' || nnPtr_source_idx.Value == '\t' || nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n')
             {
-                nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
             }
 
-            if (nnPtr_source_idx.ads)
+            if (nnPtr_source_idx.IsEnd)
                 return false;
 
-            if (ByteCursor.cw(nnPtr_source_idx, strKey, strKey.Length) == 0)
+            if (ByteCursor.CompareBytes(nnPtr_source_idx, strKey, strKey.Length) == 0)
             {
-                nnPtr_source_idx = ByteCursor.ck(nnPtr_source_idx, strKey.Length);
+                nnPtr_source_idx = ByteCursor.Advance(nnPtr_source_idx, strKey.Length);
 
-                while (nnPtr_source_idx.adv == ' ' || nnPtr_source_idx.adv == '\r' || nnPtr_source_idx.adv == '\n' || nnPtr_source_idx.adv == '\t')
+                while (nnPtr_source_idx.Value == ' ' || nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n' || nnPtr_source_idx.Value == '\t')
                 {
-                    nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                    nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
                 }
 
-                if (nnPtr_source_idx.ads)
+                if (nnPtr_source_idx.IsEnd)
                     break;
 
-                if (nnPtr_source_idx.adv == '=')
+                if (nnPtr_source_idx.Value == '=')
                 {
-                    nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                    nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
 
-                    while (nnPtr_source_idx.adv == ' ' || nnPtr_source_idx.adv == '\r' || nnPtr_source_idx.adv == '\n' || nnPtr_source_idx.adv == '\t')
+                    while (nnPtr_source_idx.Value == ' ' || nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n' || nnPtr_source_idx.Value == '\t')
                     {
-                        nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                        nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
                     }
 
-                    if (nnPtr_source_idx.ads)
+                    if (nnPtr_source_idx.IsEnd)
                         return true;
 
                     byte endChar = (byte)';';
-                    if (nnPtr_source_idx.adv == '\"')
+                    if (nnPtr_source_idx.Value == '\"')
                     {
-                        nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                        nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
                         endChar = (byte)'\"';
                     }
 
@@ -2393,7 +2393,7 @@ internal sealed class MimeUtils {
                     }
                     else
                     {
-                        strValue = nnPtr_source_idx.ToString(ByteCursor.cm(nnPtr_idx, nnPtr_source_idx));
+                        strValue = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_idx, nnPtr_source_idx));
                     }
 
                     strValue = strValue.Trim(" \r\n\t;\"".ToCharArray());
@@ -2418,12 +2418,12 @@ internal sealed class MimeUtils {
         strValue = "";
         strKey = "";
 
-        if (nnPtr_source_idx.cd())
+        if (nnPtr_source_idx.IsEmpty())
         {
             return false;
         }
 
-        if (nnPtr_source_idx.adx == 0)
+        if (nnPtr_source_idx.Length == 0)
         {
             return false;
         }
@@ -2432,7 +2432,7 @@ internal sealed class MimeUtils {
         {            
             if (!nFirst)
             {
-                if (nnPtr_source_idx.ads)
+                if (nnPtr_source_idx.IsEnd)
                     return false;
 
                 nnPtr_source_idx = nnPtr_source_idx.IndexOf((byte)'\n');
@@ -2443,20 +2443,20 @@ internal sealed class MimeUtils {
 
             nFirst = false;
 
-            if(nnPtr_source_idx.adv == '\n')
+            if(nnPtr_source_idx.Value == '\n')
             {
                 //jump to next line                
-                nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
 
-                if(nnPtr_source_idx.adv == ' ')
+                if(nnPtr_source_idx.Value == ' ')
                 {
                     continue;
                 }
-                else if(nnPtr_source_idx.adv == '\t')
+                else if(nnPtr_source_idx.Value == '\t')
                 {
                     continue;
                 }
-                else if(ByteCursor.cw(nnPtr_source_idx, "\r\n", "\r\n".Length) == 0)
+                else if(ByteCursor.CompareBytes(nnPtr_source_idx, "\r\n", "\r\n".Length) == 0)
                 {
                     return false;
                 }
@@ -2465,17 +2465,17 @@ internal sealed class MimeUtils {
             nnPtr_idx = nnPtr_source_idx.IndexOf((byte)':');
             if (nnPtr_idx == null)
             {
-                nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
             }
             else
             {
                 //get the item key:                
-                strKey = nnPtr_source_idx.ToString(ByteCursor.cm(nnPtr_idx, nnPtr_source_idx));
+                strKey = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_idx, nnPtr_source_idx));
 
                 nnPtr_source_idx = nnPtr_idx.Copy();
-                if (nnPtr_source_idx.adv == ':')
+                if (nnPtr_source_idx.Value == ':')
                 {                    
-                    nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+                    nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
 
                     if (noRow == iSepNo)
                     {
@@ -2497,12 +2497,12 @@ internal sealed class MimeUtils {
                 break;
             }
 
-            nnPtr_tmp = ByteCursor.cj(nnPtr_tmp);
+            nnPtr_tmp = ByteCursor.Next(nnPtr_tmp);
 
             //header value, action for multi line state
-            if (nnPtr_tmp.adv != ' ' && nnPtr_tmp.adv != '\t')
+            if (nnPtr_tmp.Value != ' ' && nnPtr_tmp.Value != '\t')
             {
-                strValue = nnPtr_source_idx.ToString(ByteCursor.cm(nnPtr_tmp, nnPtr_source_idx));
+                strValue = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_tmp, nnPtr_source_idx));
                 break;
             }
 
@@ -2515,7 +2515,7 @@ internal sealed class MimeUtils {
         }
 
         //next item
-        iNextOffset = ByteCursor.cm(nnPtr_source_idx, nnPtr_input) + strValue.Length;
+        iNextOffset = ByteCursor.Distance(nnPtr_source_idx, nnPtr_input) + strValue.Length;
 
         strKey.Trim("\r\n\t ".ToCharArray());
         strValue.Trim("\r\n\t ".ToCharArray());
@@ -2532,7 +2532,7 @@ internal sealed class MimeUtils {
         if (strFirst.Length == 0)
             return false;
 
-        if (nnPtr_source_idx.cd())
+        if (nnPtr_source_idx.IsEmpty())
         {
             return false;
         }
@@ -2541,23 +2541,23 @@ internal sealed class MimeUtils {
         {            
             if (!nFirst)
             {
-                if (nnPtr_source_idx.ads)
+                if (nnPtr_source_idx.IsEnd)
                     return false;
 
-                nnPtr_source_idx = nnPtr_source_idx.co(); //'\n'
+                nnPtr_source_idx = nnPtr_source_idx.NextLine(); //'\n'
 
                 if (nnPtr_source_idx == null)
                     return false;
 
-                if (nnPtr_source_idx.adv == ' ')
+                if (nnPtr_source_idx.Value == ' ')
                 {
                     continue;
                 }
-                else if (nnPtr_source_idx.adv == '\t')
+                else if (nnPtr_source_idx.Value == '\t')
                 {
                     continue;
                 }
-                else if (nnPtr_source_idx.adv == '\r' || nnPtr_source_idx.adv == '\n')
+                else if (nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n')
                 {
                     return false;
                 }
@@ -2565,34 +2565,34 @@ internal sealed class MimeUtils {
 
             nFirst = false;
 
-            if (ByteCursor.cw(nnPtr_source_idx, strFirst, strFirst.Length) == 0)
+            if (ByteCursor.CompareBytes(nnPtr_source_idx, strFirst, strFirst.Length) == 0)
             {
-                iOffset = nnPtr_source_idx.adu;
+                iOffset = nnPtr_source_idx.Offset;
 
-                nnPtr_source_idx = ByteCursor.ck(nnPtr_source_idx, strFirst.Length);
-                if (nnPtr_source_idx.adv == ':')
+                nnPtr_source_idx = ByteCursor.Advance(nnPtr_source_idx, strFirst.Length);
+                if (nnPtr_source_idx.Value == ':')
                 {
                     break;
                 }
             }
         }
 
-        nnPtr_source_idx = ByteCursor.cj(nnPtr_source_idx);
+        nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
 
         ByteCursor nnPtr_tmp_idx = nnPtr_source_idx.Copy();
 
         while (true)
         {
-            ByteCursor nnPtr_tmp = nnPtr_tmp_idx.co();
+            ByteCursor nnPtr_tmp = nnPtr_tmp_idx.NextLine();
             if (nnPtr_tmp == null)
             {
                 break;
             }
 
             //address value, action for multi line state
-            if (nnPtr_tmp.adv != ' ' && nnPtr_tmp.adv != '\t')
+            if (nnPtr_tmp.Value != ' ' && nnPtr_tmp.Value != '\t')
             {
-                strValue = nnPtr_source_idx.ToString(ByteCursor.cm(nnPtr_tmp, nnPtr_source_idx));
+                strValue = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_tmp, nnPtr_source_idx));
                 break;
             }
 
@@ -2605,7 +2605,7 @@ internal sealed class MimeUtils {
         }
 
         //next item
-        iNextOffset = ByteCursor.cm(nnPtr_source_idx, nnPtr_input) + strValue.Length;
+        iNextOffset = ByteCursor.Distance(nnPtr_source_idx, nnPtr_input) + strValue.Length;
 
         strValue = strValue.Trim("\r\n \t".ToCharArray());
         return true;
@@ -2638,12 +2638,14 @@ internal sealed class MimeUtils {
                 padding = string.Format("={0}", b.ToString("X2"));
 
                 paddingreference.Append(padding);
+                continue;
             }
             else if (b == '?' && qpt == QuotedPrintableEncodingType.EncodingHeader)
             {
                 padding = string.Format("={0}", b.ToString("X2"));
 
                 paddingreference.Append(padding);
+                continue;
             }
             else if (b == (byte)'\r' || b == '\n')
             {
