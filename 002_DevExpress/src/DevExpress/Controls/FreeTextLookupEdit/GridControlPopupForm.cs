@@ -2,7 +2,6 @@ using DevExpress.XtraEditors.Popup;
 using DevExpress.XtraEditors;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
-using DevExpress.XtraGrid.Views.Layout;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
