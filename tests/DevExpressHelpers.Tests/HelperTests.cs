@@ -9,6 +9,8 @@ using DevExpressHelpers.Controls.FreeTextLookupEdit;
 using DevExpressHelpers.LookUpEdit;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DevExpressHelpers.Tests
 {
     public class Customer
