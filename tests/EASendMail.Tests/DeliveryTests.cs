@@ -98,7 +98,11 @@ namespace EASendMail.Tests
                 "-k --port=53 --listen-address=127.0.0.1 --bind-interfaces --no-resolv --no-hosts --user=root --pid-file= " +
                 "--local=/test/ --local=/localhost/ --host-record=localhost,127.0.0.1 --host-record=nomx.test,127.0.0.1 " +
                 "--mx-host=a.test,localhost,10 --mx-host=a.test,unreachable.invalid,5 --mx-host=b.test,localhost,10") { RedirectStandardError = true });
-            Thread.Sleep(500);
+            for (int i = 0; i < 50; i++)
+            {
+                try { DnsQueryEx.QueryServers("a.test", "127.0.0.1"); break; }
+                catch (Win32Exception) { Thread.Sleep(100); }
+            }
         }
 
         public void Dispose() => m_dnsmasq.Kill();
