@@ -174,10 +174,11 @@ namespace EASendMail
                         notifyParameter = " NOTIFY=NEVER";
                         if (notify != DeliveryNotificationOptions.Never)
                         {
-                            notifyParameter = " NOTIFY=" + string.Join(",", new string[] {
-                                (notify & DeliveryNotificationOptions.OnSuccess) != 0 ? "SUCCESS" : null,
-                                (notify & DeliveryNotificationOptions.OnFailure) != 0 ? "FAILURE" : null,
-                                (notify & DeliveryNotificationOptions.Delay) != 0 ? "DELAY" : null }).Trim(',').Replace(",,", ",");
+                            StringBuilder kinds = new StringBuilder();
+                            kinds.Append((notify & DeliveryNotificationOptions.OnSuccess) != 0 ? ",SUCCESS" : "");
+                            kinds.Append((notify & DeliveryNotificationOptions.OnFailure) != 0 ? ",FAILURE" : "");
+                            kinds.Append((notify & DeliveryNotificationOptions.Delay) != 0 ? ",DELAY" : "");
+                            notifyParameter = " NOTIFY=" + kinds.ToString().Substring(1);
                         }
                     }
                     else if (!mail.IgnoreDeliveryNotificationError && !server.IgnoreDeliveryNotificationError)
