@@ -62,9 +62,10 @@ namespace EASendMail
         /// </summary>
         public void SendMail(SmtpServer server, SmtpMail mail)
         {
+            byte[] data = mail.u_EncodedContent(ServerProtocol.SMTP);
             if (server != null && server.Server.Length > 0)
             {
-                SendMail(server, mail, mail.Recipients);
+                SendMail(server, mail, mail.Recipients, data);
                 return;
             }
 
@@ -82,7 +83,7 @@ namespace EASendMail
                     mx.Port = 25;
                     try
                     {
-                        SendMail(mx, mail, domains[i]);
+                        SendMail(mx, mail, domains[i], data);
                         break;
                     }
                     catch (System.Exception ep)
@@ -138,7 +139,7 @@ namespace EASendMail
             }
         }
 
-        private void SendMail(SmtpServer server, SmtpMail mail, AddressCollection recipients)
+        private void SendMail(SmtpServer server, SmtpMail mail, AddressCollection recipients, byte[] data)
         {
             try
             {
@@ -216,7 +217,6 @@ namespace EASendMail
                     Command("DATA\r\n", 354);
                 }
 
-                byte[] data = mail.u_EncodedContent(server.Protocol);
                 MemoryStream content = new MemoryStream(data.Length + 1024);
                 for (int i = 0; i < data.Length; i++)
                 {

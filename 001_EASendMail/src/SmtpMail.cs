@@ -114,6 +114,12 @@ namespace EASendMail
                     headers.Add("Subject", MimeUtils.EncodeHeader(item.HeaderValue, Charset, HeaderEncoding));
                     continue;
                 }
+
+                if (key == "to" || key == "cc" || key == "reply-to")
+                {
+                    headers.Add(item.HeaderKey, new AddressCollection(item.HeaderValue).ToEncodedString(HeaderEncoding, Charset));
+                    continue;
+                }
                 headers.Add(item.Copy());
             }
 
@@ -334,7 +340,8 @@ namespace EASendMail
                 byte[] data = part.EncodedContent;
                 part.Headers.ReplaceHeader("Content-Transfer-Encoding", MimeUtils.GetTransferEncodingName(part.TransferEncoding));
                 output.Append(data);
-                if (data.Length > 0 && data[data.Length - 1] != '\n')
+                byte[] content = part.UnencodeContent;
+                if (data.Length > 0 && data[data.Length - 1] != '\n' || content.Length > 0 && content[content.Length - 1] == '\n')
                 {
                     output.Append(MimeUtils.NewLine);
                 }

@@ -24,16 +24,16 @@ public static class Program
         text.Headers.ReplaceHeader("Content-Type", "text/plain; charset=\"utf-8\"");
         text.UnencodeContent = Encoding.UTF8.GetBytes(args[5]);
         mail.MimeParts.Add(text);
-        for (int i = 6; i < args.Length; i++)
-        {
-            Attachment attachment = new Attachment();
-            attachment.Load(args[i]);
-            mail.MimeParts.Add(attachment);
-        }
-
         SmtpServer server = new SmtpServer(args[0], int.Parse(args[1]));
         try
         {
+            for (int i = 6; i < args.Length; i++)
+            {
+                Attachment attachment = new Attachment();
+                attachment.Load(args[i]);
+                mail.MimeParts.Add(attachment);
+            }
+
             new SmtpClient().SendMail(server, mail);
             Console.WriteLine("Sent \"{0}\" from {1} to {2} through {3}:{4}", args[4], args[2], args[3], server.Server, server.Port);
             return 0;

@@ -248,6 +248,8 @@ namespace DevExpress.XtraEditors
             m_popupForm.Size = m_popupForm.CalcFormSize();
             m_popupForm.Location = PointToScreen(new Point(0, Height));
             m_popupForm.Show(FindForm());
+            FindForm()?.Activate();
+            Focus();
             IsPopupOpen = true;
             OnPopupShown();
             Popup?.Invoke(this, EventArgs.Empty);

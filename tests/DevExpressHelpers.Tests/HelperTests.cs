@@ -96,6 +96,8 @@ namespace DevExpressHelpers.Tests
             edit.Text = "ja";
             Ui.Raise(edit, "OnKeyPress", new KeyPressEventArgs('a'));
             Assert.True(edit.IsPopupOpen);
+            Application.DoEvents();
+            Assert.True(edit.Focused);
             edit.ClosePopup();
 
             Ui.Raise(edit, "OnEnter", EventArgs.Empty);

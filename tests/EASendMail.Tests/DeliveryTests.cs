@@ -129,6 +129,7 @@ namespace EASendMail.Tests
             smtp.WaitForMail(2);
             Assert.Equal(new[] { "RCPT TO:<x@a.test>", "RCPT TO:<z@a.test>" }, smtp.Mails[0].Recipients);
             Assert.Equal(new[] { "RCPT TO:<y@b.test>" }, smtp.Mails[1].Recipients);
+            Assert.Equal(SmtpMailTests.Parse(smtp.Mails[0].Data).MessageId, SmtpMailTests.Parse(smtp.Mails[1].Data).MessageId);
 
             mail.Recipients = "nobody@nomx.test";
             Assert.ThrowsAny<Exception>(() => new SmtpClient().SendMail(new SmtpServer(""), mail));

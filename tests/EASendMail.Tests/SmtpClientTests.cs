@@ -16,10 +16,12 @@ namespace EASendMail.Tests
         {
             using var smtp = new TestSmtpServer();
             byte[] attachment = Encoding.UTF8.GetBytes("attached\r\n.dot line");
-            SmtpMail mail = SmtpMailTests.NewMail(text: "Hi\r\n.starts with a dot\r\n..two", html: "<p>Hi</p>", attachment: attachment);
+            SmtpMail mail = SmtpMailTests.NewMail(text: "Hi\r\n.starts with a dot\r\n..two\r\n", html: "<p>Hi</p>", attachment: attachment);
             mail.Headers.ReplaceHeader("Bcc", "hidden@b.test");
             mail.Recipients.Add("hidden@b.test");
-            new SmtpClient().SendMail(smtp.Server(), mail);
+            SmtpServer server = smtp.Server();
+            server.Protocol = ServerProtocol.ExchangeEWS;
+            new SmtpClient().SendMail(server, mail);
 
             ReceivedMail received = smtp.WaitForMail();
             Assert.StartsWith("HELO ", received.Helo);
@@ -27,7 +29,7 @@ namespace EASendMail.Tests
             Assert.Equal(new[] { "RCPT TO:<to@a.test>", "RCPT TO:<hidden@b.test>" }, received.Recipients);
             var message = SmtpMailTests.Parse(received.Data);
             Assert.Equal("Grüße aus Köln", message.Subject);
-            Assert.Equal("Hi\n.starts with a dot\n..two", message.TextBody);
+            Assert.Equal("Hi\n.starts with a dot\n..two\n", message.TextBody);
             Assert.Equal("<p>Hi</p>", message.HtmlBody);
             Assert.Empty(message.Bcc);
             var bytes = new MemoryStream();

@@ -41,11 +41,15 @@ namespace EASendMail.Tests
         {
             SmtpMail mail = NewMail(text: "Plain ü", html: "<b>bold</b>", attachment: new byte[] { 0, 1, 2, 255 });
             mail.Headers.ReplaceHeader("Bcc", "hidden@b.test");
-            MimeMessage message = Parse(mail.u_EncodedContent(ServerProtocol.SMTP));
+            mail.Headers.ReplaceHeader("To", "Zoë <to@a.test>");
+            byte[] data = mail.u_EncodedContent(ServerProtocol.SMTP);
+            Assert.Contains("\r\nTo: \"=?utf-8?B?", Encoding.ASCII.GetString(data));
+            MimeMessage message = Parse(data);
             Assert.Equal("Grüße aus Köln", message.Subject);
             Assert.Equal("from@a.test", message.From.Mailboxes.Single().Address);
             Assert.Equal("Sender", message.From.Mailboxes.Single().Name);
             Assert.Equal("to@a.test", message.To.Mailboxes.Single().Address);
+            Assert.Equal("Zoë", message.To.Mailboxes.Single().Name);
             Assert.Empty(message.Bcc);
             Assert.NotNull(message.MessageId);
             Assert.True(message.Date > DateTimeOffset.Now.AddMinutes(-5));
