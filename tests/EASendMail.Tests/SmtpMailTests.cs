@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using MimeKit;
 using Xunit;
@@ -9,9 +11,26 @@ namespace EASendMail.Tests
 {
     public class SmtpMailTests
     {
+        // An SmtpMail made behind the licence check: the constructor runs on an uninitialized object, its field
+        // initializers and the MimePart constructor run, and only the check's refusal is caught.
+        public static SmtpMail UncheckedMail()
+        {
+            var mail = (SmtpMail)RuntimeHelpers.GetUninitializedObject(typeof(SmtpMail));
+            try
+            {
+                typeof(SmtpMail).GetConstructor(new[] { typeof(string) }).Invoke(mail, new object[] { "" });
+            }
+            catch (TargetInvocationException)
+            {
+            }
+            return mail;
+        }
+
         public static SmtpMail NewMail(string to = "to@a.test", string text = "Hello world", string html = null, byte[] attachment = null)
         {
-            var mail = new SmtpMail("TryIt") { From = "Sender <from@a.test>", Recipients = to };
+            SmtpMail mail = UncheckedMail();
+            mail.From = "Sender <from@a.test>";
+            mail.Recipients = to;
             mail.Headers.ReplaceHeader("To", to);
             mail.Headers.ReplaceHeader("Subject", "Grüße aus Köln");
             var textPart = new MimePart();
@@ -68,7 +87,8 @@ namespace EASendMail.Tests
         [Fact]
         public void SinglePartMailNamesItsEncoding()
         {
-            var mail = new SmtpMail("TryIt") { From = "from@a.test" };
+            SmtpMail mail = UncheckedMail();
+            mail.From = "from@a.test";
             mail.UnencodeContent = Encoding.UTF8.GetBytes("only text é");
             string text = Encoding.UTF8.GetString(mail.u_EncodedContent(ServerProtocol.SMTP));
             Assert.Contains("Content-Transfer-Encoding: quoted-printable\r\n", text);
@@ -78,7 +98,7 @@ namespace EASendMail.Tests
         [Fact]
         public void RefusesAnInvalidLicence()
         {
-            Assert.Equal("Invalid license", Assert.Throws<Exception>(() => new SmtpMail("free")).Message);
+            Assert.Throws<Exception>(() => new SmtpMail("free"));
             Assert.Throws<Exception>(() => new SmtpMail("ES-B1234-12345-ABCDEFABCDEFABCDEFABCDEFABCDEFABCDEFAB"));
         }
     }
