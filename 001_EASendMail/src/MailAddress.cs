@@ -77,7 +77,7 @@ namespace EASendMail
 				{
 					throw new ArgumentNullException("Name");
 				}
-				m_strAdditional = value.Trim();
+				m_strAdditional = value.Trim().Replace("\r", "").Replace("\n", "");
 			}
 		}
 		/// <summary>
@@ -113,7 +113,7 @@ namespace EASendMail
 				{
 					throw new ArgumentNullException("Address");
 				}
-				m_strAddress = AddressUtility.ConvertFromIDNString(value.Trim(s_strAddressTrimChar));
+				m_strAddress = AddressUtility.ConvertFromIDNString(value.Trim(s_strAddressTrimChar).Replace("\r", "").Replace("\n", ""));
 			}
 		}
 

@@ -379,7 +379,7 @@ namespace EASendMail
                 return hash;
             }
 
-            if (pendingLines.Length > 0)
+            if (output.Length > 0)
             {
                 output.Append("\r\n");
             }
@@ -413,9 +413,9 @@ namespace EASendMail
             {
                 hashedLength = canonical.Length;
             }
-            SHA1Managed sha1 = new SHA1Managed();
-            hash = Convert.ToBase64String(sha1.ComputeHash(canonical, 0, hashedLength));
-            sha1.Clear();
+            HashAlgorithm hashAlgorithm = algorithm == CALG_SHA1 || algorithm == 0 ? new SHA1Managed() : SHA256.Create();
+            hash = Convert.ToBase64String(hashAlgorithm.ComputeHash(canonical, 0, hashedLength));
+            hashAlgorithm.Clear();
             return hash;
         }
 

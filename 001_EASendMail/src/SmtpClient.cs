@@ -338,7 +338,7 @@ namespace EASendMail
 
         private void StartTls(string host)
         {
-            SslStream ssl = new SslStream(m_stream, false, delegate { return true; });
+            SslStream ssl = new SslStream(m_stream, false);
             ssl.AuthenticateAsClient(host);
             m_stream = ssl;
         }

@@ -245,17 +245,17 @@ namespace EASendMail
                 string value = string.Format("a=rsa-sha1; c={0}; d={1}; s={2}; q=dns; h={3}; b=", method, settings.DomainKeyDomain,
                     settings.DomainKeySelector, signedHeaders.TrimEnd(':'));
                 signatures += string.Format("DomainKey-Signature: {0}{1}{2}", value,
-                    SignHeaders(data, settings.DomainKeyPfxPath, settings.DomainKeyPfxPassword, settings), MimeUtils.NewLine);
+                    SignHeaders(data, settings.DomainKeyPfxPath, settings.DomainKeyPfxPassword, settings, 0x8004), MimeUtils.NewLine);
             }
 
             if (settings.DkimEnabled)
             {
                 string method = string.Compare(settings.CanonicalizationMethod, "simple", true) == 0 ? "simple" : "relaxed";
                 int hashedLength = 0;
-                string bodyHash = SignatureHelper.ComputeBodyHash(body, settings.SignPartial ? settings.SignLength : -1, method, 0x8004, ref hashedLength);
+                string bodyHash = SignatureHelper.ComputeBodyHash(body, settings.SignPartial ? settings.SignLength : -1, method, 0x800C, ref hashedLength);
                 string signedHeaders = "";
                 ByteBuffer data = SignatureHelper.ExtractHeaders((ByteCursor)header, method, names, ref signedHeaders);
-                string value = string.Format("v=1; a=rsa-sha1; c={0}/{0}; d={1}; s={2}; q=dns/txt;{3} h={4}; bh={5}; b=", method,
+                string value = string.Format("v=1; a=rsa-sha256; c={0}/{0}; d={1}; s={2}; q=dns/txt;{3} h={4}; bh={5}; b=", method,
                     settings.DkimDomain, settings.DkimSelector, settings.SignPartial ? string.Format(" l={0};", hashedLength) : "",
                     signedHeaders.TrimEnd(':'), bodyHash);
                 string dkimHeader = string.Format("DKIM-Signature: {0}{1}{1}", value, MimeUtils.NewLine);
@@ -263,7 +263,7 @@ namespace EASendMail
                 ByteBuffer own = SignatureHelper.ExtractHeaders((ByteCursor)dkimHeader, method, new string[] { "DKIM-Signature" }, ref ignored);
                 own.TrimEnd("\r\n");
                 data.Append(own);
-                signatures = string.Format("DKIM-Signature: {0}{1}{2}", value, SignHeaders(data, settings.PfxPath, settings.PfxPassword, settings), MimeUtils.NewLine) + signatures;
+                signatures = string.Format("DKIM-Signature: {0}{1}{2}", value, SignHeaders(data, settings.PfxPath, settings.PfxPassword, settings, 0x800C), MimeUtils.NewLine) + signatures;
             }
 
             ByteBuffer output = new ByteBuffer(message.Length + signatures.Length);
@@ -272,7 +272,7 @@ namespace EASendMail
             return output.ToArray();
         }
 
-        private static string SignHeaders(ByteBuffer data, string pfxPath, string pfxPassword, SignatureSettings settings)
+        private static string SignHeaders(ByteBuffer data, string pfxPath, string pfxPassword, SignatureSettings settings, uint algorithm)
         {
             Certificate certificate = new Certificate();
             if (pfxPath.Length > 0)
@@ -289,7 +289,7 @@ namespace EASendMail
             SignatureHelper helper = new SignatureHelper(certificate.Handle);
             try
             {
-                helper.InitializeHash(0x8004);
+                helper.InitializeHash(algorithm);
                 helper.HashData(data.m_data, 0, data.Length);
                 return helper.SignHash();
             }

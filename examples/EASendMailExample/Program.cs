@@ -18,9 +18,9 @@ public static class Program
             return 2;
         }
 
-        SmtpServer server = new SmtpServer(args[0], int.Parse(args[1]));
         try
         {
+            SmtpServer server = new SmtpServer(args[0], int.Parse(args[1]));
             SmtpMail mail = new SmtpMail(LicenseCodePlaceholder);
             mail.From = args[2];
             mail.Recipients = args[3];

@@ -94,7 +94,8 @@ namespace DevExpress.XtraGrid.Columns
         public string Caption { get; set; } = "";
         public string FieldName { get; set; } = "";
         public DevExpress.Utils.FormatInfo DisplayFormat { get; } = new DevExpress.Utils.FormatInfo();
-        public bool Visible { get; set; } = true;
+        // a column is shown while its VisibleIndex is 0 or more
+        public bool Visible { get { return VisibleIndex >= 0; } set { VisibleIndex = value ? Math.Max(VisibleIndex, 0) : -1; } }
         public int VisibleIndex { get; set; }
     }
 

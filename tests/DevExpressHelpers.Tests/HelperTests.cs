@@ -47,9 +47,9 @@ namespace DevExpressHelpers.Tests
 
     public class FreeTextLookupEditTests
     {
-        static FreeTextLookupEdit NewEdit() => Ui.Show(new FreeTextLookupEdit
+        static FreeTextLookupEdit NewEdit(List<Customer> customers = null) => Ui.Show(new FreeTextLookupEdit
         {
-            DataSource = Ui.Customers,
+            DataSource = customers ?? Ui.Customers,
             MemberName = "Name",
             LookUpColumns = new List<LookUpColumnInfo>
             {
@@ -82,6 +82,12 @@ namespace DevExpressHelpers.Tests
             FreeTextLookupEdit edit = NewEdit();
             Assert.Equal(new[] { "Naam", "Plaats" }, edit.PopupGridView.Columns.Select(c => c.Caption));
             Assert.Equal(new[] { "Name", "City" }, edit.PopupGridControl.Columns.Cast<DataGridViewColumn>().Select(c => c.DataPropertyName));
+            edit.LookUpColumns = new List<LookUpColumnInfo>
+            {
+                new LookUpColumnInfo { FieldName = "Id", Caption = "Nr", Visible = false },
+                new LookUpColumnInfo { FieldName = "Name", Caption = "Naam" },
+            };
+            Assert.Equal(new[] { "Name" }, edit.PopupGridControl.Columns.Cast<DataGridViewColumn>().Select(c => c.DataPropertyName));
             Assert.IsType<RepositoryItemFreeTextLookupEdit>(edit.Properties);
             Assert.Equal("FreeTextLookupEdit", edit.Properties.EditorTypeName);
         }
@@ -144,6 +150,13 @@ namespace DevExpressHelpers.Tests
             Assert.Equal("O'Brien", edit.Text);
             Assert.False(edit.IsPopupOpen);
             Assert.Equal(2, selected);
+
+            FreeTextLookupEdit unnamed = NewEdit(new List<Customer> { new Customer { Id = 4, City = "Delft" } });
+            unnamed.ItemSelected += (s, e) => selected++;
+            unnamed.ShowPopup();
+            Ui.Key(unnamed.PopupGridControl.FindForm(), Keys.Enter);
+            Assert.Equal("", unnamed.Text);
+            Assert.Equal(3, selected);
         }
     }
 

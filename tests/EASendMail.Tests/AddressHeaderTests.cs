@@ -33,12 +33,20 @@ namespace EASendMail.Tests
         }
 
         [Fact]
+        public void LineBreaksInsideAnAddressStayOutOfTheEnvelope()
+        {
+            var address = new MailAddress("", "to@a.test\r\nRSET") { Additional = "NOTIFY=NEVER\r\nQUIT" };
+            Assert.Equal("RCPT TO:<to@a.testRSET> NOTIFY=NEVERQUIT\r\n", address.ToRcptToString());
+        }
+
+        [Fact]
         public void EncodesNonAsciiNameOnly()
         {
             var address = new MailAddress("Zoë", "zoe@a.test");
             string encoded = address.ToEncodedString(HeaderEncodingType.EncodingDefault, "utf-8");
             Assert.Equal("\"=?utf-8?B?" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Zoë")) + "?=\" <zoe@a.test>", encoded);
             Assert.Equal("\"=?utf-8?Q?Zo=C3=AB?=\" <zoe@a.test>", address.ToEncodedString(HeaderEncodingType.EncodingQuotedPrintable, "utf-8"));
+            Assert.Equal("\"=?utf-8?Q?Zo=C3=AB_van=5FDijk?=\" <zoe@a.test>", new MailAddress("Zoë van_Dijk", "zoe@a.test").ToEncodedString(HeaderEncodingType.EncodingQuotedPrintable, "utf-8"));
             Assert.Equal("\"Zoe\" <zoe@a.test>", new MailAddress("Zoe", "zoe@a.test").ToEncodedString(HeaderEncodingType.EncodingDefault, "utf-8"));
             Assert.Throws<InvalidCastException>(() => new AddressCollection().Add((object)42));
         }
@@ -72,6 +80,17 @@ namespace EASendMail.Tests
             Assert.Equal("utf-8", item.SubValue("charset"));
             Assert.Equal("a; b.txt", item.SubValue("name"));
             Assert.Equal("", item.SubValue("missing"));
+        }
+
+        [Fact]
+        public void ReadsAHeaderByIndexWithoutItsSpacesAndLineBreak()
+        {
+            string key = "", value = "";
+            int next = 0;
+            Assert.True(MimeUtils.ReadHeaderByIndex((ByteCursor)Encoding.ASCII.GetBytes("Subject : hi \r\n\r\n"), ref key, ref value, 0, ref next));
+            Assert.Equal("Subject", key);
+            Assert.Equal("hi", value);
+            Assert.Equal(15, next);
         }
     }
 }

@@ -18,6 +18,8 @@ namespace EASendMail.Tests
         static readonly X509Certificate2 CaOnly = new X509Certificate2(Ca.RawData);
         public static readonly X509Certificate2 Leaf = CreateLeaf("CN=Leaf Signer, O=EASendMail Tests, E=from@a.test", DateTimeOffset.Now.AddDays(-2));
         public static readonly X509Certificate2 Recipient = CreateLeaf("CN=Recipient, O=EASendMail Tests", DateTimeOffset.Now.AddDays(-1));
+        public static readonly X509Certificate2 Intermediate = CreateLeaf("CN=EASendMail Intermediate CA", DateTimeOffset.Now.AddDays(-3), Ca, true);
+        public static readonly X509Certificate2 IssuedByIntermediate = CreateLeaf("CN=Issued By Intermediate", DateTimeOffset.Now.AddDays(-1), Intermediate);
         public static readonly string Pfx = Save("leaf.pfx", new X509Certificate2Collection { Leaf, CaOnly }.Export(X509ContentType.Pkcs12, "pw"));
         public static readonly string RecipientPfx = Save("recipient.pfx", new X509Certificate2Collection { Recipient, CaOnly }.Export(X509ContentType.Pkcs12, "pw"));
         public static readonly string Cer = Save("leaf.cer", Leaf.RawData);
@@ -31,13 +33,15 @@ namespace EASendMail.Tests
             return request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-10), DateTimeOffset.Now.AddYears(2));
         }
 
-        static X509Certificate2 CreateLeaf(string subject, DateTimeOffset notBefore)
+        static X509Certificate2 CreateLeaf(string subject, DateTimeOffset notBefore, X509Certificate2 issuer = null, bool ca = false)
         {
             RSA key = RSA.Create(2048);
             var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            if (ca)
+                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             byte[] serial = RandomNumberGenerator.GetBytes(9);
             serial[0] = 0x80;
-            using X509Certificate2 cert = request.Create(Ca, notBefore, DateTimeOffset.Now.AddYears(1), serial);
+            using X509Certificate2 cert = request.Create(issuer ?? Ca, notBefore, DateTimeOffset.Now.AddYears(1).AddDays(ca ? 1 : 0), serial);
             return cert.CopyWithPrivateKey(key);
         }
 
@@ -100,6 +104,9 @@ namespace EASendMail.Tests
             var auto = new Certificate();
             auto.LoadEncryptCertAuto(TestCertificates.Chain);
             Assert.Equal(TestCertificates.Leaf.Thumbprint.ToLower(), auto.ThumbPrint);
+            var kept = new Certificate { Handle = auto.Handle };
+            auto.Unload();
+            Assert.Equal(TestCertificates.Leaf.Thumbprint.ToLower(), kept.ThumbPrint);
 
             var bySubject = new Certificate();
             bySubject.LoadbySubject(TestCertificates.Chain, "test ca");
@@ -125,6 +132,14 @@ namespace EASendMail.Tests
             signer.FindSubject("Leaf Signer", Certificate.CertificateStoreLocation.CERT_SYSTEM_STORE_CURRENT_USER, "My");
             Assert.True(signer.HasPrivateKey);
             Assert.Single(signer.IssuerCertificates);
+
+            // the issuers of an issuer are looked up from the start of the store, wherever they stand
+            string chain = Path.Combine(Environment.GetEnvironmentVariable("EASENDMAIL_CERT_STORE_DIR"), "Chain");
+            Directory.CreateDirectory(chain);
+            File.WriteAllText(Path.Combine(chain, "cas.pem"), TestCertificates.Ca.ExportCertificatePem() + "\n" + TestCertificates.Intermediate.ExportCertificatePem());
+            File.WriteAllBytes(Path.Combine(chain, "issued.cer"), TestCertificates.IssuedByIntermediate.RawData);
+            Certificate issued = Certificate.FindCertificates("Issued By", Certificate.CertificateStoreLocation.CERT_SYSTEM_STORE_CURRENT_USER, "Chain").Single();
+            Assert.Equal(new[] { TestCertificates.Intermediate, TestCertificates.Ca }.Select(c => c.Thumbprint.ToLower()), issued.IssuerCertificates.Select(c => c.ThumbPrint));
 
             Assert.Throws<Win32Exception>(() => Certificate.FindCertificates("nobody", Certificate.CertificateStoreLocation.CERT_SYSTEM_STORE_CURRENT_USER, "My"));
             Assert.Throws<Win32Exception>(() => Certificate.FindCertificates("x", Certificate.CertificateStoreLocation.CERT_SYSTEM_STORE_CURRENT_USER, "NoSuchStore"));

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EASendMail.Tests
@@ -39,6 +41,16 @@ namespace EASendMail.Tests
             Assert.Equal(Convert.ToBase64String(data), encoded.Replace("\r\n", ""));
             Assert.True(encoded.Split("\r\n")[0].Length <= 76);
             Assert.Equal(data, Decoded(part, "base64").UnencodeContent);
+        }
+
+        [Fact]
+        public async Task WrapsMultiByteTextOnWholeCharacters()
+        {
+            string text = string.Concat(Enumerable.Repeat("Привет, мир! ", 20));
+            string wrapped = await Task.Run(() => MimeUtils.WrapText(Encoding.UTF8.GetBytes(text), 76, "\r\n", "utf-8")).WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(text, wrapped.Replace("\r\n", ""));
+            foreach (string line in wrapped.Split("\r\n"))
+                Assert.True(Encoding.UTF8.GetByteCount(line) <= 76, line);
         }
 
         [Fact]

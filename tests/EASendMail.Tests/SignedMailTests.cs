@@ -116,7 +116,6 @@ namespace EASendMail.Tests
         {
             MimeMessage message = SmtpMailTests.Parse(raw);
             var verifier = new DkimVerifier(new KeyLocator());
-            verifier.Enable(DkimSignatureAlgorithm.RsaSha1);
             return verifier.Verify(message, message.Headers.First(h => h.Id == HeaderId.DkimSignature));
         }
 
@@ -130,7 +129,7 @@ namespace EASendMail.Tests
         {
             byte[] raw = Send(settings + "DomainKey: no\r\n");
             string text = Encoding.UTF8.GetString(raw);
-            Assert.StartsWith("DKIM-Signature: v=1; a=rsa-sha1; ", text);
+            Assert.StartsWith("DKIM-Signature: v=1; a=rsa-sha256; ", text);
             Assert.DoesNotContain("X-DK-File", text);
             Assert.DoesNotContain("DomainKey-Signature", text);
             Assert.True(Verify(raw));

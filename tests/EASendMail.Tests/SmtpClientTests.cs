@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Text;
 using Xunit;
 
@@ -88,6 +89,9 @@ namespace EASendMail.Tests
             server.ConnectType = SmtpConnectType.ConnectDirectSSL;
             new SmtpClient().SendMail(server, SmtpMailTests.NewMail());
             Assert.True(tls.WaitForMail().Tls);
+
+            tls.Certificate = TestSmtpServer.CreateCertificate();
+            Assert.Throws<AuthenticationException>(() => new SmtpClient().SendMail(server, SmtpMailTests.NewMail()));
         }
 
         [Fact]

@@ -26,7 +26,8 @@ namespace EASendMail.Tests
     /// <summary>A small SMTP server on 127.0.0.1 for the tests, with the extensions each test asks for</summary>
     public sealed class TestSmtpServer : IDisposable
     {
-        static readonly X509Certificate2 s_certificate = CreateCertificate();
+        static readonly X509Certificate2 s_certificate = Trusted(CreateCertificate());
+        public X509Certificate2 Certificate = s_certificate;
         readonly TcpListener m_listener;
         public bool Dsn, Pipelining, StartTls, DirectTls;
         public string Auth = "";
@@ -52,12 +53,25 @@ namespace EASendMail.Tests
             lock (Mails) return Mails[count - 1];
         }
 
-        static X509Certificate2 CreateCertificate()
+        public static X509Certificate2 CreateCertificate()
         {
             using RSA rsa = RSA.Create(2048);
             var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
             using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
             return new X509Certificate2(cert.Export(X509ContentType.Pfx));
+        }
+
+        // the SMTP client checks the server's certificate: the tests' own is a trusted root of this user while they run
+        static X509Certificate2 Trusted(X509Certificate2 certificate)
+        {
+            var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(new X509Certificate2(certificate.RawData));
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => root.Remove(new X509Certificate2(certificate.RawData));
+            return certificate;
         }
 
         void AcceptLoop()
@@ -158,10 +172,10 @@ namespace EASendMail.Tests
 
         static string Decode(string base64) => Encoding.UTF8.GetString(Convert.FromBase64String(base64));
 
-        static Stream Secure(Stream stream)
+        Stream Secure(Stream stream)
         {
             var ssl = new SslStream(stream, false);
-            ssl.AuthenticateAsServer(s_certificate);
+            ssl.AuthenticateAsServer(Certificate);
             return ssl;
         }
 

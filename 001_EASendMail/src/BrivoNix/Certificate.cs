@@ -519,7 +519,7 @@ namespace EASendMail
 					break;
 
 				pPrevCertContext = pCertContext;
-				_certs_neo.Add(pCertContext);
+				_certs_neo.Add(CryptoInterop.CertDuplicateCertificateContext(pCertContext));
 				pCertContext = IntPtr.Zero;
 			}
 
@@ -788,6 +788,8 @@ namespace EASendMail
 					issuerCert.Store = CryptoInterop.CertDuplicateStore(hLocMachineStore);
 					pCurrent = issuerCert.Handle;
 					cert._issuerCertificates.Add(issuerCert);
+					CryptoInterop.CertFreeCertificateContext(pPrev);
+					pPrev = IntPtr.Zero;
 		
 				}
 			}
@@ -908,6 +910,8 @@ namespace EASendMail
 				pMe = cert.Handle;
               
 				_issuerCertificates.Add(cert);
+				CryptoInterop.CertFreeCertificateContext(pCert);
+				pCert = IntPtr.Zero;
 			}
 
 			iErr = CryptoInterop.GetLastError();

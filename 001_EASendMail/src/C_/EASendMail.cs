@@ -654,9 +654,11 @@ namespace EASendMail
                 fs = new FileStream(fileName, FileMode.CreateNew, FileAccess.Write);
             }
 
-            Byte[] data = UnencodeContent;
-            fs.Write(data, 0, data.Length);
-            fs.Close();
+            using (fs)
+            {
+                Byte[] data = UnencodeContent;
+                fs.Write(data, 0, data.Length);
+            }
         }
 
         public virtual Byte[] EncodedContent
@@ -1041,7 +1043,7 @@ namespace EASendMail
             m_encodedContent = null;
 
             String http = "http";
-            if (String.Compare(fileName, 0, http, 0, http.Length, true) == 0)
+            if (System.Text.RegularExpressions.Regex.IsMatch(fileName, "^" + http + "s?://", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
             {
                 LoadFromURI(fileName);
                 m_source = fileName;
@@ -1050,7 +1052,7 @@ namespace EASendMail
 
             m_bInMemory = false;
 
-            System.IO.FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+            using System.IO.FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
 
             m_unEncodedContent = new Byte[fs.Length];
 

@@ -39,7 +39,7 @@ namespace DevExpressHelpers.LookUpEdit
                 MoveCursorToEndOfText();
                 ShowPopupWhenTyping(false);
             }
-            if ((LookUpEdit.Text.Length <= 5) ||
+            else if ((LookUpEdit.Text.Length <= 5) ||
                 (LookUpEdit.Text.Length <= 5 && LookUpEdit.SelectionStart <= 5))
             {
                 ShowPopupWhenTyping(true);

@@ -212,7 +212,7 @@ namespace DevExpressHelpers.Controls.FreeTextLookupEdit
                 column.DisplayFormat.FormatString = item.FormatString;
                 column.DisplayFormat.FormatType = item.FormatType;                
                 column.Visible = item.Visible;
-                column.VisibleIndex = index; index++;
+                column.VisibleIndex = item.Visible ? index++ : -1;
                 PopupGridView.Columns.Add(column);
             }
         }

@@ -172,7 +172,7 @@ namespace DevExpressHelpers.Controls.FreeTextLookupEdit
 
             if (column != null)
             {
-                _popupEdit.Text = GridView.GetRowCellValue(GridView.GetSelectedRows()[0], column).ToString();
+                _popupEdit.Text = Convert.ToString(GridView.GetRowCellValue(GridView.GetSelectedRows()[0], column));
             }
         }
 

@@ -1220,7 +1220,8 @@ internal sealed class MimeUtils {
     			}
     			else if (c == '\r' || c == '\n')
     			{
-    				ptrSrc = ByteCursor.Next(ptrSrc);
+    				if (c == '\r')
+    					ptrSrc = ByteCursor.Next(ptrSrc);
     				if (ptrSrc.Value == 0)
     					break;
 
@@ -1504,7 +1505,7 @@ internal sealed class MimeUtils {
     {
         String httpheader = "http";
 
-        if (0 == String.Compare(fileName, 0, httpheader, 0, httpheader.Length, true))
+        if (System.Text.RegularExpressions.Regex.IsMatch(fileName, "^" + httpheader + "s?://", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
         {
             System.Net.WebRequest request = System.Net.WebRequest.Create(fileName);
             System.Net.WebResponse response = request.GetResponse();
@@ -1525,7 +1526,7 @@ internal sealed class MimeUtils {
             return sb.ToString();
         }
 
-        FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 
         byte[] buffer = new byte[fs.Length];
 
@@ -1813,14 +1814,8 @@ internal sealed class MimeUtils {
         }
         else
         {
-            //Replace ' ' to '_'
-            for (int i = 0; i < data.Length; i++)
-            {
-                if (data[i] == (byte)' ')
-                    data[i] = (byte)'_';
-            }
-
-            string encodedvalue = EncodeQuotedPrintable(data, LineLength, FoldingSeparator, QuotedPrintableEncodingType.EncodingHeader);
+            //Replace ' ' to '_', after '_' itself is encoded
+            string encodedvalue = EncodeQuotedPrintable(data, LineLength, FoldingSeparator, QuotedPrintableEncodingType.EncodingHeader).Replace(' ', '_');
             encodedvalue = encodedvalue.Trim("\r\n\t ".ToCharArray());
 
             headerValue = string.Format("=?{0}?Q?{1}?=", charset, encodedvalue);
@@ -1883,7 +1878,9 @@ internal sealed class MimeUtils {
             }
 
             int thisLimit = maxLength;
-            string thisPiece = ec.GetString(input, i, thisLimit);
+            char[] chars = new char[thisLimit];
+            int thisCount = ec.GetDecoder().GetChars(input, i, thisLimit, chars, 0, false);
+            string thisPiece = new string(chars, 0, thisCount);
 
             int ind = -1;
             //search the interrupt flag, Environment.NewLine
@@ -1893,18 +1890,18 @@ internal sealed class MimeUtils {
                 output.Append(thisPiece.Substring(0, ind + 1));
                 thisPiece = thisPiece.Substring(ind + 1);
 
-                i += ind + 1;
+                i = Array.IndexOf(input, (byte)'\n', i) + 1;
             }
 
             //find the last interrupt char
-            if (thisPiece.Length >= maxLength)
+            if (thisPiece.Length >= thisCount)
             {
-                if (i + thisPiece.Length < input.Length - 1)
+                if (i + ec.GetByteCount(thisPiece) < input.Length - 1)
                 {
-                    if (input[i + thisPiece.Length + 1] == '\r' || input[i + thisPiece.Length + 1] == '\n')
+                    if (input[i + ec.GetByteCount(thisPiece) + 1] == '\r' || input[i + ec.GetByteCount(thisPiece) + 1] == '\n')
                     {
                         output.Append(thisPiece);
-                        i += thisPiece.Length;
+                        i += ec.GetByteCount(thisPiece);
                         continue;
                     }
                 }
@@ -1918,7 +1915,7 @@ internal sealed class MimeUtils {
                     //insert carriage return
                     output.Append(fd);
 
-                    i += ind + 1;
+                    i += ec.GetByteCount(thisPiece.Substring(0, ind + 1));
                 }
                 else
                 {
@@ -1926,7 +1923,7 @@ internal sealed class MimeUtils {
 
                     output.Append(fd);
 
-                    i += thisPiece.Length;
+                    i += ec.GetByteCount(thisPiece);
                 }
             }
         }
@@ -2175,7 +2172,7 @@ internal sealed class MimeUtils {
             strContentType = strFileName.Substring(idx);
 
             RegistryKey cu = Registry.ClassesRoot;
-            RegistryKey cut = cu.OpenSubKey(strContentType);
+            using RegistryKey cut = cu.OpenSubKey(strContentType);
 
             str = cut.GetValue("Content Type") as string;
 
@@ -2517,8 +2514,8 @@ internal sealed class MimeUtils {
         //next item
         iNextOffset = ByteCursor.Distance(nnPtr_source_idx, nnPtr_input) + strValue.Length;
 
-        strKey.Trim("\r\n\t ".ToCharArray());
-        strValue.Trim("\r\n\t ".ToCharArray());
+        strKey = strKey.Trim("\r\n\t ".ToCharArray());
+        strValue = strValue.Trim("\r\n\t ".ToCharArray());
 
         return true;
     }
@@ -2640,7 +2637,7 @@ internal sealed class MimeUtils {
                 paddingreference.Append(padding);
                 continue;
             }
-            else if (b == '?' && qpt == QuotedPrintableEncodingType.EncodingHeader)
+            else if ((b == '?' || b == '_') && qpt == QuotedPrintableEncodingType.EncodingHeader)
             {
                 padding = string.Format("={0}", b.ToString("X2"));
 
