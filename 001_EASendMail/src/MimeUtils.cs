@@ -936,29 +936,29 @@ internal sealed class MimeUtils {
 
         charsetName = type;
 
-        ByteCursor asd_idx = input.Copy();
-        byte[] decoded = new byte[asd_idx.Length];
+        ByteCursor cursor = input.Copy();
+        byte[] decoded = new byte[cursor.Length];
         ByteCursor idx = null;
         int len = 0;
         bool isEncoded = true;
 
-        if (ByteCursor.Find(asd_idx, "=?") == null)
+        if (ByteCursor.Find(cursor, "=?") == null)
         {
             isEncoded = false;
         }
 
-        while (!asd_idx.IsEnd)
+        while (!cursor.IsEnd)
         {
-            if (asd_idx.Value == 13)
+            if (cursor.Value == 13)
             {
-                asd_idx = ByteCursor.Next(asd_idx);
-                if (asd_idx.Value == 10)
+                cursor = ByteCursor.Next(cursor);
+                if (cursor.Value == 10)
                 {
-                    asd_idx = ByteCursor.Next(asd_idx);
+                    cursor = ByteCursor.Next(cursor);
 
-                    if (asd_idx.Value == ' ' || asd_idx.Value == '\t')
+                    if (cursor.Value == ' ' || cursor.Value == '\t')
                     {
-                        asd_idx = ByteCursor.Next(asd_idx);
+                        cursor = ByteCursor.Next(cursor);
                         if (!isEncoded)
                         {
                             decoded[len] = 32;
@@ -967,12 +967,12 @@ internal sealed class MimeUtils {
                     }
                 }
             }
-            else if (asd_idx.Value == 10)
+            else if (cursor.Value == 10)
             {
-                asd_idx = ByteCursor.Next(asd_idx);
-                if (asd_idx.Value == ' ' || asd_idx.Value == '\t')
+                cursor = ByteCursor.Next(cursor);
+                if (cursor.Value == ' ' || cursor.Value == '\t')
                 {
-                    asd_idx = ByteCursor.Next(asd_idx);
+                    cursor = ByteCursor.Next(cursor);
                     if (!isEncoded)
                     {
                         decoded[len] = 32;
@@ -982,9 +982,9 @@ internal sealed class MimeUtils {
             }
             else
             {
-                decoded[len] = asd_idx.Value;
+                decoded[len] = cursor.Value;
                 len = len + 1;
-                asd_idx = ByteCursor.Next(asd_idx);
+                cursor = ByteCursor.Next(cursor);
             }
         }
 
@@ -1014,20 +1014,20 @@ internal sealed class MimeUtils {
             decoded = cc;
         }
         
-        asd_idx = (ByteCursor)decoded;
-        ByteCursor nnPtr_idx = asd_idx;
+        cursor = (ByteCursor)decoded;
+        ByteCursor rest = cursor;
 
         StringBuilder sb = new StringBuilder();
 
         byte[] unEncodedBytes = null;
         
-        while ((asd_idx = ByteCursor.Find(nnPtr_idx, "=?")) != null)
+        while ((cursor = ByteCursor.Find(rest, "=?")) != null)
         {
-            int a = ByteCursor.Distance(asd_idx, nnPtr_idx);
+            int a = ByteCursor.Distance(cursor, rest);
             if (a > 0)
             {
                 //a unencoded char and word
-                string unencodedBlock = dec.GetString(nnPtr_idx.Buffer, nnPtr_idx.Offset, a);
+                string unencodedBlock = dec.GetString(rest.Buffer, rest.Offset, a);
                 string t = unencodedBlock.Trim("\t ".ToCharArray());
                 if (t.Length > 0)
                 {
@@ -1040,14 +1040,14 @@ internal sealed class MimeUtils {
                 }
             }
 
-            asd_idx = ByteCursor.Advance(asd_idx, "=?".Length);
-            idx = asd_idx.IndexOf((byte)'?');
+            cursor = ByteCursor.Advance(cursor, "=?".Length);
+            idx = cursor.IndexOf((byte)'?');
 
             if (idx == null)
                 break;
 
             //encoding
-            string charset = dec.GetString(asd_idx.Buffer, asd_idx.Offset, ByteCursor.Distance(idx, asd_idx));
+            string charset = dec.GetString(cursor.Buffer, cursor.Offset, ByteCursor.Distance(idx, cursor));
 
             idx = ByteCursor.Next(idx);
             if (charsetName.Length > 0 && unEncodedBytes != null && string.Compare(charsetName, charset, true) != 0)
@@ -1068,12 +1068,12 @@ internal sealed class MimeUtils {
             if (dec == null)
                 dec = Encoding.Default;
             
-            bool fromBase64 = false;
+            bool fromQuotedPrintable = false;
 
             if (idx.LowerValue == 'b')
-                fromBase64 = false;
+                fromQuotedPrintable = false;
             else if (idx.LowerValue == 'q')
-                fromBase64 = true;
+                fromQuotedPrintable = true;
             else
                 break;
 
@@ -1084,18 +1084,18 @@ internal sealed class MimeUtils {
 
             idx = ByteCursor.Next(idx);
 
-            asd_idx = idx.Copy();
+            cursor = idx.Copy();
 
-            idx = ByteCursor.Find(asd_idx, "?=");
+            idx = ByteCursor.Find(cursor, "?=");
             if (idx == null)
                 break;
 
-            if (ByteCursor.Distance(idx, asd_idx) > 0)
+            if (ByteCursor.Distance(idx, cursor) > 0)
             {
-                byte[] buffer = new byte[ByteCursor.Distance(idx, asd_idx)];
-                Buffer.BlockCopy(asd_idx.Buffer, asd_idx.Offset, buffer, 0, ByteCursor.Distance(idx, asd_idx));
+                byte[] buffer = new byte[ByteCursor.Distance(idx, cursor)];
+                Buffer.BlockCopy(cursor.Buffer, cursor.Offset, buffer, 0, ByteCursor.Distance(idx, cursor));
 
-                if (fromBase64)
+                if (fromQuotedPrintable)
                 {
                     if (unEncodedBytes != null)
                     {
@@ -1139,8 +1139,8 @@ internal sealed class MimeUtils {
                 }
             }            
 
-            asd_idx = ByteCursor.Advance(idx, "?=".Length);
-            nnPtr_idx = asd_idx.Copy();
+            cursor = ByteCursor.Advance(idx, "?=".Length);
+            rest = cursor.Copy();
         }            
 
         if (unEncodedBytes != null)
@@ -1149,9 +1149,9 @@ internal sealed class MimeUtils {
             unEncodedBytes = null;
         }
 
-        if (!nnPtr_idx.IsEnd)
+        if (!rest.IsEnd)
         {
-            string tmp = dec.GetString(nnPtr_idx.Buffer, nnPtr_idx.Offset, nnPtr_idx.Length);
+            string tmp = dec.GetString(rest.Buffer, rest.Offset, rest.Length);
             string t = tmp.Trim("\t ".ToCharArray());
             if (t.Length > 0)
             {
@@ -1354,12 +1354,12 @@ internal sealed class MimeUtils {
         StringBuilder sb = new StringBuilder();
         int i = 0;
         int iLength = input.Length;
-        string uselessChars = ".-_ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+        string plainChars = ".-_ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
 
         for (i = 0; i < iLength; i++)
         {
             char c = input[i];
-            if (uselessChars.IndexOf(c) != -1)
+            if (plainChars.IndexOf(c) != -1)
             {
                 sb.Append(c);
                 continue;
@@ -1537,7 +1537,7 @@ internal sealed class MimeUtils {
 
     }
 
-    public static string GenerateMessageId(string hostName, MailStyle ddwStyle, long lMilliSecondsTime, int idx)
+    public static string GenerateMessageId(string hostName, MailStyle style, long lMilliSecondsTime, int idx)
     {
         string hex = string.Format("{0}{1}", lMilliSecondsTime, idx);
 
@@ -1555,13 +1555,13 @@ internal sealed class MimeUtils {
         sb.Remove(24, 3);
         sb.Insert(24, autoname);
 
-        if (ddwStyle == MailStyle.EnvelopeOnly)
+        if (style == MailStyle.EnvelopeOnly)
         {
             string s = sb.ToString();
             return string.Format("<{0}@{1}>", s, hostName);
         }
 
-        if (ddwStyle == MailStyle.OutlookExpressStyle)
+        if (style == MailStyle.OutlookExpressStyle)
         {
             sb[0] = '0';
             sb[1] = '0';
@@ -1575,7 +1575,7 @@ internal sealed class MimeUtils {
             return string.Format("<{0}@{1}>", sb.ToString(), hostName);            
         }
 
-        if (ddwStyle == MailStyle.OutlookStyle)
+        if (style == MailStyle.OutlookStyle)
         {
             sb.Remove(28, sb.Length - 28);
 
@@ -1604,11 +1604,11 @@ internal sealed class MimeUtils {
     {
         uint requiredSize = 256;
         IntPtr outBuffer = Marshal.AllocHGlobal((int)requiredSize + 1);
-        bool x86 = GetComputerNameW(outBuffer, ref requiredSize);
+        bool gotName = GetComputerNameW(outBuffer, ref requiredSize);
 
         string hostName = "unknown.local";
 
-        if (x86 && requiredSize > 0 && requiredSize < 70)
+        if (gotName && requiredSize > 0 && requiredSize < 70)
         {
             hostName = Marshal.PtrToStringUni(outBuffer);
         }
@@ -1623,7 +1623,7 @@ internal sealed class MimeUtils {
     }
 
 
-    public static string GenerateBoundary(string hostName, MailStyle ddwStyle, int iOffset)
+    public static string GenerateBoundary(string hostName, MailStyle style, int iOffset)
     {
         long now = DateTime.Now.Ticks;
 
@@ -2018,14 +2018,14 @@ internal sealed class MimeUtils {
         string RESERVED_MARKS = @"\/";
         char[] dirChars = RESERVED_MARKS.ToCharArray();
 
-        int s_idx = fileName.LastIndexOfAny(dirChars);
-        if (s_idx == -1)
+        int slash = fileName.LastIndexOfAny(dirChars);
+        if (slash == -1)
         {
             str = fileName.Trim();
         }
         else
         {
-            str = fileName.Substring(s_idx + 1).Trim();
+            str = fileName.Substring(slash + 1).Trim();
         }
 
         return str;
@@ -2087,7 +2087,7 @@ internal sealed class MimeUtils {
         int outputOffset = 0;
 
         //length of the current base64 line
-        int lineEffect = 0;
+        int lineLength = 0;
 
         while (inputOffset + 3 < inputLength)
         {
@@ -2099,9 +2099,9 @@ internal sealed class MimeUtils {
 
             inputOffset += 3;
             outputOffset += 4;
-            lineEffect += 4;
+            lineLength += 4;
 
-            if (lineEffect >= maxLength)
+            if (lineLength >= maxLength)
             {
                 //CRLF                    
                 if (bOutput != null)
@@ -2110,7 +2110,7 @@ internal sealed class MimeUtils {
                 }
 
                 outputOffset += abFeed.Length;
-                lineEffect = 0;
+                lineLength = 0;
             }
         }  // end of each piece of 3 bytes
 
@@ -2127,8 +2127,8 @@ internal sealed class MimeUtils {
 
             outputOffset += 4;
 
-            lineEffect += 4;
-            if (lineEffect >= maxLength)
+            lineLength += 4;
+            if (lineLength >= maxLength)
             {
                 //CRLF
                 if (bOutput != null)
@@ -2138,7 +2138,7 @@ internal sealed class MimeUtils {
 
                 outputOffset += abFeed.Length;
 
-                lineEffect = 0;
+                lineLength = 0;
             }
         }
 
@@ -2289,26 +2289,26 @@ internal sealed class MimeUtils {
     }
 
     //get key value of attribute    
-    public static bool GetMainHeaderValue(ByteCursor nnPtr_input, ref string strValue)
+    public static bool GetMainHeaderValue(ByteCursor input, ref string strValue)
     {
         strValue = "";
-        if (nnPtr_input.IsEmpty())
+        if (input.IsEmpty())
         {
             return false;
         }
 
-        ByteCursor nnPtr_idx;
+        ByteCursor idx;
 
         //pick the string from the starting position of the pointer        
-        nnPtr_idx = nnPtr_input.IndexOf((byte)';');
+        idx = input.IndexOf((byte)';');
 
-        if (nnPtr_idx == null)
+        if (idx == null)
         {
-            strValue = nnPtr_input.ToString();
+            strValue = input.ToString();
         }
         else
         {
-            strValue = nnPtr_input.ToString(ByteCursor.Distance(nnPtr_idx, nnPtr_input));
+            strValue = input.ToString(ByteCursor.Distance(idx, input));
         }
 
         strValue = strValue.Trim(" \r\n\t;".ToCharArray());
@@ -2316,81 +2316,81 @@ internal sealed class MimeUtils {
     }
 
     //get key value of attribute
-    // nnPtr_input = "Content-Disposition: attachment; filename=\"abc 中文.txt\""
-    public static bool GetParameterValue(ByteCursor nnPtr_input, string strKey, ref string strValue)
+    // input = "Content-Disposition: attachment; filename=\"abc 中文.txt\""
+    public static bool GetParameterValue(ByteCursor input, string strKey, ref string strValue)
     {
         strValue = "";
-        if (nnPtr_input.IsEmpty() || strKey.Length == 0)
+        if (input.IsEmpty() || strKey.Length == 0)
         {
             return false;
         }
 
-        ByteCursor nnPtr_idx;
+        ByteCursor idx;
 
-        ByteCursor nnPtr_source_idx = nnPtr_input.Copy();
+        ByteCursor cursor = input.Copy();
 
-        if (nnPtr_source_idx.Length == 0)
+        if (cursor.Length == 0)
             return false;
 
         while (true)
         {
             //each parameter follows a ';'
-            nnPtr_idx = nnPtr_source_idx.IndexOf((byte)';');
-            if (nnPtr_idx == null)
+            idx = cursor.IndexOf((byte)';');
+            if (idx == null)
             {
                 break;
             }
 
-            nnPtr_source_idx = nnPtr_idx;
+            cursor = idx;
 
-            while (nnPtr_source_idx.Value == ' ' || nnPtr_source_idx.Value == ';' || nnPtr_source_idx.Value == '\t' || nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n')
+            while (cursor.Value == ' ' || cursor.Value == ';' || cursor.Value == '\t' || cursor.Value == '\r' || cursor.Value == '\n')
             {
-                nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                cursor = ByteCursor.Next(cursor);
             }
 
-            if (nnPtr_source_idx.IsEnd)
+            if (cursor.IsEnd)
                 return false;
 
-            if (ByteCursor.CompareBytes(nnPtr_source_idx, strKey, strKey.Length) == 0)
+            if (ByteCursor.CompareBytes(cursor, strKey, strKey.Length) == 0)
             {
-                nnPtr_source_idx = ByteCursor.Advance(nnPtr_source_idx, strKey.Length);
+                cursor = ByteCursor.Advance(cursor, strKey.Length);
 
-                while (nnPtr_source_idx.Value == ' ' || nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n' || nnPtr_source_idx.Value == '\t')
+                while (cursor.Value == ' ' || cursor.Value == '\r' || cursor.Value == '\n' || cursor.Value == '\t')
                 {
-                    nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                    cursor = ByteCursor.Next(cursor);
                 }
 
-                if (nnPtr_source_idx.IsEnd)
+                if (cursor.IsEnd)
                     break;
 
-                if (nnPtr_source_idx.Value == '=')
+                if (cursor.Value == '=')
                 {
-                    nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                    cursor = ByteCursor.Next(cursor);
 
-                    while (nnPtr_source_idx.Value == ' ' || nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n' || nnPtr_source_idx.Value == '\t')
+                    while (cursor.Value == ' ' || cursor.Value == '\r' || cursor.Value == '\n' || cursor.Value == '\t')
                     {
-                        nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                        cursor = ByteCursor.Next(cursor);
                     }
 
-                    if (nnPtr_source_idx.IsEnd)
+                    if (cursor.IsEnd)
                         return true;
 
                     byte endChar = (byte)';';
-                    if (nnPtr_source_idx.Value == '\"')
+                    if (cursor.Value == '\"')
                     {
-                        nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                        cursor = ByteCursor.Next(cursor);
                         endChar = (byte)'\"';
                     }
 
-                    nnPtr_idx = nnPtr_source_idx.IndexOf(endChar);
+                    idx = cursor.IndexOf(endChar);
 
-                    if (nnPtr_idx == null)
+                    if (idx == null)
                     {
-                        strValue = nnPtr_source_idx.ToString();
+                        strValue = cursor.ToString();
                     }
                     else
                     {
-                        strValue = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_idx, nnPtr_source_idx));
+                        strValue = cursor.ToString(ByteCursor.Distance(idx, cursor));
                     }
 
                     strValue = strValue.Trim(" \r\n\t;\"".ToCharArray());
@@ -2403,116 +2403,116 @@ internal sealed class MimeUtils {
         return false;
     }
 
-    public static bool ReadHeaderByIndex(ByteCursor nnPtr_input, ref string strKey, ref string strValue, int iSepNo, ref int iNextOffset)
+    public static bool ReadHeaderByIndex(ByteCursor input, ref string strKey, ref string strValue, int iSepNo, ref int iNextOffset)
     {
-        ByteCursor nnPtr_idx;
+        ByteCursor idx;
 
-        int noRow = 0;
+        int row = 0;
 
-        ByteCursor nnPtr_source_idx = nnPtr_input.Copy();
-        bool nFirst = true;
+        ByteCursor cursor = input.Copy();
+        bool first = true;
 
         strValue = "";
         strKey = "";
 
-        if (nnPtr_source_idx.IsEmpty())
+        if (cursor.IsEmpty())
         {
             return false;
         }
 
-        if (nnPtr_source_idx.Length == 0)
+        if (cursor.Length == 0)
         {
             return false;
         }
 
         while (true)
         {            
-            if (!nFirst)
+            if (!first)
             {
-                if (nnPtr_source_idx.IsEnd)
+                if (cursor.IsEnd)
                     return false;
 
-                nnPtr_source_idx = nnPtr_source_idx.IndexOf((byte)'\n');
+                cursor = cursor.IndexOf((byte)'\n');
 
-                if (nnPtr_source_idx == null)
+                if (cursor == null)
                     return false;
             }
 
-            nFirst = false;
+            first = false;
 
-            if(nnPtr_source_idx.Value == '\n')
+            if(cursor.Value == '\n')
             {
                 //jump to next line                
-                nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                cursor = ByteCursor.Next(cursor);
 
-                if(nnPtr_source_idx.Value == ' ')
+                if(cursor.Value == ' ')
                 {
                     continue;
                 }
-                else if(nnPtr_source_idx.Value == '\t')
+                else if(cursor.Value == '\t')
                 {
                     continue;
                 }
-                else if(ByteCursor.CompareBytes(nnPtr_source_idx, "\r\n", "\r\n".Length) == 0)
+                else if(ByteCursor.CompareBytes(cursor, "\r\n", "\r\n".Length) == 0)
                 {
                     return false;
                 }
             }
 
-            nnPtr_idx = nnPtr_source_idx.IndexOf((byte)':');
-            if (nnPtr_idx == null)
+            idx = cursor.IndexOf((byte)':');
+            if (idx == null)
             {
-                nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                cursor = ByteCursor.Next(cursor);
             }
             else
             {
                 //get the item key:                
-                strKey = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_idx, nnPtr_source_idx));
+                strKey = cursor.ToString(ByteCursor.Distance(idx, cursor));
 
-                nnPtr_source_idx = nnPtr_idx.Copy();
-                if (nnPtr_source_idx.Value == ':')
+                cursor = idx.Copy();
+                if (cursor.Value == ':')
                 {                    
-                    nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+                    cursor = ByteCursor.Next(cursor);
 
-                    if (noRow == iSepNo)
+                    if (row == iSepNo)
                     {
                         break;
                     }
 
-                    noRow++;
+                    row++;
                 }
             }
         }
 
-        ByteCursor nnPtr_tmp_idx = nnPtr_source_idx.Copy();
+        ByteCursor lineStart = cursor.Copy();
 
         while (true)
         {
-            ByteCursor nnPtr_tmp = nnPtr_tmp_idx.IndexOf((byte)'\n');
-            if (nnPtr_tmp == null)
+            ByteCursor nextLine = lineStart.IndexOf((byte)'\n');
+            if (nextLine == null)
             {
                 break;
             }
 
-            nnPtr_tmp = ByteCursor.Next(nnPtr_tmp);
+            nextLine = ByteCursor.Next(nextLine);
 
             //header value, action for multi line state
-            if (nnPtr_tmp.Value != ' ' && nnPtr_tmp.Value != '\t')
+            if (nextLine.Value != ' ' && nextLine.Value != '\t')
             {
-                strValue = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_tmp, nnPtr_source_idx));
+                strValue = cursor.ToString(ByteCursor.Distance(nextLine, cursor));
                 break;
             }
 
-            nnPtr_tmp_idx = nnPtr_tmp.Copy();
+            lineStart = nextLine.Copy();
         }
 
         if (strValue.Length == 0)
         {
-            strValue = nnPtr_source_idx.ToString();
+            strValue = cursor.ToString();
         }
 
         //next item
-        iNextOffset = ByteCursor.Distance(nnPtr_source_idx, nnPtr_input) + strValue.Length;
+        iNextOffset = ByteCursor.Distance(cursor, input) + strValue.Length;
 
         strKey = strKey.Trim("\r\n\t ".ToCharArray());
         strValue = strValue.Trim("\r\n\t ".ToCharArray());
@@ -2520,89 +2520,89 @@ internal sealed class MimeUtils {
         return true;
     }
 
-    public static bool ReadHeaderByName(ByteCursor nnPtr_input, string strFirst, ref string strValue, ref int iOffset, ref int iNextOffset)
+    public static bool ReadHeaderByName(ByteCursor input, string strFirst, ref string strValue, ref int iOffset, ref int iNextOffset)
     {
-        ByteCursor nnPtr_source_idx = nnPtr_input.Copy();
-        bool nFirst = true;
+        ByteCursor cursor = input.Copy();
+        bool first = true;
 
         strValue = "";
         if (strFirst.Length == 0)
             return false;
 
-        if (nnPtr_source_idx.IsEmpty())
+        if (cursor.IsEmpty())
         {
             return false;
         }
 
         while (true)
         {            
-            if (!nFirst)
+            if (!first)
             {
-                if (nnPtr_source_idx.IsEnd)
+                if (cursor.IsEnd)
                     return false;
 
-                nnPtr_source_idx = nnPtr_source_idx.NextLine(); //'\n'
+                cursor = cursor.NextLine(); //'\n'
 
-                if (nnPtr_source_idx == null)
+                if (cursor == null)
                     return false;
 
-                if (nnPtr_source_idx.Value == ' ')
+                if (cursor.Value == ' ')
                 {
                     continue;
                 }
-                else if (nnPtr_source_idx.Value == '\t')
+                else if (cursor.Value == '\t')
                 {
                     continue;
                 }
-                else if (nnPtr_source_idx.Value == '\r' || nnPtr_source_idx.Value == '\n')
+                else if (cursor.Value == '\r' || cursor.Value == '\n')
                 {
                     return false;
                 }
             }
 
-            nFirst = false;
+            first = false;
 
-            if (ByteCursor.CompareBytes(nnPtr_source_idx, strFirst, strFirst.Length) == 0)
+            if (ByteCursor.CompareBytes(cursor, strFirst, strFirst.Length) == 0)
             {
-                iOffset = nnPtr_source_idx.Offset;
+                iOffset = cursor.Offset;
 
-                nnPtr_source_idx = ByteCursor.Advance(nnPtr_source_idx, strFirst.Length);
-                if (nnPtr_source_idx.Value == ':')
+                cursor = ByteCursor.Advance(cursor, strFirst.Length);
+                if (cursor.Value == ':')
                 {
                     break;
                 }
             }
         }
 
-        nnPtr_source_idx = ByteCursor.Next(nnPtr_source_idx);
+        cursor = ByteCursor.Next(cursor);
 
-        ByteCursor nnPtr_tmp_idx = nnPtr_source_idx.Copy();
+        ByteCursor lineStart = cursor.Copy();
 
         while (true)
         {
-            ByteCursor nnPtr_tmp = nnPtr_tmp_idx.NextLine();
-            if (nnPtr_tmp == null)
+            ByteCursor nextLine = lineStart.NextLine();
+            if (nextLine == null)
             {
                 break;
             }
 
             //address value, action for multi line state
-            if (nnPtr_tmp.Value != ' ' && nnPtr_tmp.Value != '\t')
+            if (nextLine.Value != ' ' && nextLine.Value != '\t')
             {
-                strValue = nnPtr_source_idx.ToString(ByteCursor.Distance(nnPtr_tmp, nnPtr_source_idx));
+                strValue = cursor.ToString(ByteCursor.Distance(nextLine, cursor));
                 break;
             }
 
-            nnPtr_tmp_idx = nnPtr_tmp.Copy();
+            lineStart = nextLine.Copy();
         }
 
         if (strValue.Length == 0)
         {
-            strValue = nnPtr_source_idx.ToString();
+            strValue = cursor.ToString();
         }
 
         //next item
-        iNextOffset = ByteCursor.Distance(nnPtr_source_idx, nnPtr_input) + strValue.Length;
+        iNextOffset = ByteCursor.Distance(cursor, input) + strValue.Length;
 
         strValue = strValue.Trim("\r\n \t".ToCharArray());
         return true;
@@ -2623,25 +2623,25 @@ internal sealed class MimeUtils {
 
         int i = 0;
 
-        TextBuffer paddingreference = new TextBuffer();
+        TextBuffer escapedText = new TextBuffer();
 
-        paddingreference.EnsureCapacity(iLength * 3);
+        escapedText.EnsureCapacity(iLength * 3);
         for (; i < iLength; i++)
         {
-            string padding = "";
+            string escape = "";
             byte b = bInput[i];
             if (b == '=' || b > 126 || (i == iLength - 1 && b == '.') || (b < 32 && b != 13 && b != 10 && b != 9 && b != 32))
             {
-                padding = string.Format("={0}", b.ToString("X2"));
+                escape = string.Format("={0}", b.ToString("X2"));
 
-                paddingreference.Append(padding);
+                escapedText.Append(escape);
                 continue;
             }
             else if ((b == '?' || b == '_') && qpt == QuotedPrintableEncodingType.EncodingHeader)
             {
-                padding = string.Format("={0}", b.ToString("X2"));
+                escape = string.Format("={0}", b.ToString("X2"));
 
-                paddingreference.Append(padding);
+                escapedText.Append(escape);
                 continue;
             }
             else if (b == (byte)'\r' || b == '\n')
@@ -2651,49 +2651,49 @@ internal sealed class MimeUtils {
                     //"\r\n.", break the dot, RFC 2821 (4.5.2. Transparency)
                     if (bInput[i + 1] == (byte)'.')
                     {
-                        paddingreference.Append(bInput[i]);
+                        escapedText.Append(bInput[i]);
                         i++;
-                        padding = string.Format("={0}", bInput[i].ToString("X2"));
-                        paddingreference.Append(padding);
+                        escape = string.Format("={0}", bInput[i].ToString("X2"));
+                        escapedText.Append(escape);
                         continue;
                     }
 
-                    paddingreference.Append(bInput[i]);
+                    escapedText.Append(bInput[i]);
                     continue;
 
                 }
             }
 
-            paddingreference.Append(bInput[i]);
+            escapedText.Append(bInput[i]);
         }
 
         if (qpt == QuotedPrintableEncodingType.EncodingHeader)
-            return paddingreference.Substring(0);
+            return escapedText.Substring(0);
 
         TextBuffer lineChars = new TextBuffer();
-        TextBuffer paddings = new TextBuffer();
+        TextBuffer wrappedText = new TextBuffer();
 
         lineChars.EnsureCapacity(iMaxLength + fd.Length + 1);
 
-        int iRemain = paddingreference.GetLength();
+        int iRemain = escapedText.GetLength();
         int index = 0;
 
         int iRemainTemp = iRemain;
 
-        int iiLength = fd.Length;
+        int lineFeedLength = fd.Length;
 
         while (iRemain > 0)
         {
             lineChars.Clear();
-            iRemainTemp = paddingreference.GetLength() - index;
+            iRemainTemp = escapedText.GetLength() - index;
             int iTemp = (iRemain >= iMaxLength) ? iMaxLength : iRemainTemp;
 
 
 
-            if (paddingreference.ByteAt(index) == '.')
+            if (escapedText.ByteAt(index) == '.')
             {
-                paddingreference.RemoveRange(index, 1);
-                paddingreference.Insert(index, "=2E");
+                escapedText.RemoveRange(index, 1);
+                escapedText.Insert(index, "=2E");
 
                 iRemain += 2;
 
@@ -2701,23 +2701,23 @@ internal sealed class MimeUtils {
             }
             else
             {
-                lineChars.Append(paddingreference.Substring(index, iTemp));
+                lineChars.Append(escapedText.Substring(index, iTemp));
             }
 
             if (lineChars.GetLength() < iMaxLength)
             {
-                paddings.Append(paddingreference.Substring(index));
+                wrappedText.Append(escapedText.Substring(index));
                 lineChars.Clear();
             }
 
             if (lineChars.GetLength() == 0)
             {
-                if (paddings.GetLength() >= 2 && paddings.CharAt(paddings.GetLength() - 1) == '\n')
+                if (wrappedText.GetLength() >= 2 && wrappedText.CharAt(wrappedText.GetLength() - 1) == '\n')
                 {
                     break;
                 }
 
-                paddings.Append(fd);
+                wrappedText.Append(fd);
                 break;
             }
 
@@ -2734,7 +2734,7 @@ internal sealed class MimeUtils {
                 iPos = lineChars.IndexOf('\r');
                 // the last character is '\r'
 
-                if (iPos == iiLength + iMaxLength - 1 && lineChars.ByteAt(iPos) == '\r')
+                if (iPos == lineFeedLength + iMaxLength - 1 && lineChars.ByteAt(iPos) == '\r')
                 {
                     //skip it
                     lineChars.RemoveRange(iPos, 1);
@@ -2744,9 +2744,9 @@ internal sealed class MimeUtils {
                 if (iPos == -1)
                 {
                     //the string length must be no more than maxlength - 1, the clrf has been counted
-                    if (lineChars.GetLength() == iiLength + iMaxLength)
+                    if (lineChars.GetLength() == lineFeedLength + iMaxLength)
                     {
-                        lineChars = lineChars.Slice(0, lineChars.GetLength() - iiLength);
+                        lineChars = lineChars.Slice(0, lineChars.GetLength() - lineFeedLength);
                     }
 
                     //2. search back to find the first " "
@@ -2760,9 +2760,9 @@ internal sealed class MimeUtils {
                             continue;
                         }
 
-                        paddings.Append(lineChars.Substring(0));
-                        paddings.Append("=");
-                        paddings.Append(fd);
+                        wrappedText.Append(lineChars.Substring(0));
+                        wrappedText.Append("=");
+                        wrappedText.Append(fd);
 
                         iRemain -= iTemp;
                         index += iTemp;
@@ -2781,9 +2781,9 @@ internal sealed class MimeUtils {
                         }
 
                         //concatenate
-                        paddings.Append(lineChars.Substring(0));
-                        paddings.Append("=");
-                        paddings.Append(fd);
+                        wrappedText.Append(lineChars.Substring(0));
+                        wrappedText.Append("=");
+                        wrappedText.Append(fd);
 
                         iRemain -= lineChars.GetLength();
                         index += lineChars.GetLength();
@@ -2794,9 +2794,9 @@ internal sealed class MimeUtils {
 
                 if (iPos == 0)
                 {
-                    paddings.Append(fd);
-                    iRemain -= iiLength;
-                    index += iiLength;
+                    wrappedText.Append(fd);
+                    iRemain -= lineFeedLength;
+                    index += lineFeedLength;
                     break;
                 }
 
@@ -2805,11 +2805,11 @@ internal sealed class MimeUtils {
 
                 if (FixLineEnd(ref lineChars, iMaxLength, ref iTemp, false))
                 {
-                    paddings.Append(lineChars.Substring(0));
-                    paddings.Append(fd);
+                    wrappedText.Append(lineChars.Substring(0));
+                    wrappedText.Append(fd);
 
-                    iRemain -= iTemp + iiLength;
-                    index += iTemp + iiLength;
+                    iRemain -= iTemp + lineFeedLength;
+                    index += iTemp + lineFeedLength;
                     break;
                 }
 
@@ -2818,9 +2818,9 @@ internal sealed class MimeUtils {
 
         }
         lineChars.Clear();
-        paddingreference.Clear();
+        escapedText.Clear();
 
-        return paddings.Substring(0);
+        return wrappedText.Substring(0);
     }
 
     public static string GetDefaultCharset()
