@@ -186,9 +186,9 @@ namespace EASendMail
 				if (_certHandle == IntPtr.Zero)
 					throw new Exception("No certificate load!");
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                byte[] certEncoded = new byte[(long)context.EncodingType];
-                Marshal.Copy(context.Provider, certEncoded, 0, certEncoded.Length);
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                byte[] certEncoded = new byte[(long)context.CertEncodedLength];
+                Marshal.Copy(context.CertEncoded, certEncoded, 0, certEncoded.Length);
                 System.Security.Cryptography.SHA1CryptoServiceProvider sha1provider = new System.Security.Cryptography.SHA1CryptoServiceProvider();
                 byte[] sha1Thumb = sha1provider.ComputeHash(certEncoded);
                 StringBuilder sbThumb = new StringBuilder();
@@ -208,8 +208,8 @@ namespace EASendMail
 				if (_certHandle == IntPtr.Zero)
 					throw new Exception("No certificate load!");
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                IntPtr pointer = context.Flags;
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                IntPtr pointer = context.CertInfo;
                 CryptoInterop.CertificateInfo info = (CryptoInterop.CertificateInfo)Marshal.PtrToStructure(pointer, typeof(CryptoInterop.CertificateInfo));
                 StringBuilder sbSerial = new StringBuilder();
                 for (int i = (int)info.SerialNumber.Length - 1; i >= 0; i--)
@@ -228,8 +228,8 @@ namespace EASendMail
 				if (_certHandle == IntPtr.Zero)
 					throw new Exception("No certificate load!");
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                IntPtr pointer = context.Flags;
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                IntPtr pointer = context.CertInfo;
                 CryptoInterop.CertificateInfo info = (CryptoInterop.CertificateInfo)Marshal.PtrToStructure(pointer, typeof(CryptoInterop.CertificateInfo));
                 long dwLow = info.NotBefore.dwLowDateTime;
                 long dwHigh = info.NotBefore.dwHighDateTime;
@@ -245,8 +245,8 @@ namespace EASendMail
 				if (_certHandle == IntPtr.Zero)
 					throw new Exception("No certificate load!");
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                IntPtr pointer = context.Flags;
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                IntPtr pointer = context.CertInfo;
                 CryptoInterop.CertificateInfo info = (CryptoInterop.CertificateInfo)Marshal.PtrToStructure(pointer, typeof(CryptoInterop.CertificateInfo));
                 long dwLow = info.NotAfter.dwLowDateTime;
                 long dwHigh = info.NotAfter.dwHighDateTime;
@@ -262,8 +262,8 @@ namespace EASendMail
 				if (_certHandle == IntPtr.Zero)
 					throw new Exception("No certificate load!");
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                IntPtr pointer = context.Flags;
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                IntPtr pointer = context.CertInfo;
                 CryptoInterop.CertificateInfo info = (CryptoInterop.CertificateInfo)Marshal.PtrToStructure(pointer, typeof(CryptoInterop.CertificateInfo));
                 IntPtr namePtr = IntPtr.Zero;
                 int nameHGLobalSize = Marshal.SizeOf(typeof(CryptoInterop.NameBlob));
@@ -291,8 +291,8 @@ namespace EASendMail
 				if (_certHandle == IntPtr.Zero)
 					throw new Exception("No certificate load!");
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                IntPtr pointer = context.Flags;
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                IntPtr pointer = context.CertInfo;
                 CryptoInterop.CertificateInfo info = (CryptoInterop.CertificateInfo)Marshal.PtrToStructure(pointer, typeof(CryptoInterop.CertificateInfo));
                 IntPtr namePtr = IntPtr.Zero;
                 int nameHGLobalSize = Marshal.SizeOf(typeof(CryptoInterop.NameBlob));
@@ -322,8 +322,8 @@ namespace EASendMail
                 if (_certHandle == IntPtr.Zero)
                     return "";
 
-                CryptoInterop.CertStoreInfo context = (CryptoInterop.CertStoreInfo)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertStoreInfo));
-                IntPtr pointer = context.Flags;
+                CryptoInterop.CertContext context = (CryptoInterop.CertContext)Marshal.PtrToStructure(_certHandle, typeof(CryptoInterop.CertContext));
+                IntPtr pointer = context.CertInfo;
                 CryptoInterop.CertificateInfo info = (CryptoInterop.CertificateInfo)Marshal.PtrToStructure(pointer, typeof(CryptoInterop.CertificateInfo));
                 IntPtr keyPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CryptoInterop.PublicKeyInfo)));
                 Marshal.StructureToPtr(info.PublicKeyInfo, keyPtr, false);
@@ -437,15 +437,15 @@ namespace EASendMail
 			if (_storeHandle == IntPtr.Zero)
 				throw new System.ComponentModel.Win32Exception(iErr);
           
-            IntPtr pPreviousCertContext = (IntPtr)IntPtr.Zero;
+            IntPtr pPreviousCertContext = IntPtr.Zero;
             while ((pPreviousCertContext =
             	CryptoInterop.CertFindCertificateInStore(
             		_storeHandle, 
             		CryptoInterop.X509AsnEncoding | CryptoInterop.Pkcs7AsnEncoding,
             		0, 
             		CERT_FIND_ANY,
-            		(IntPtr)IntPtr.Zero,
-            		pPreviousCertContext)) != (IntPtr)IntPtr.Zero)
+            		IntPtr.Zero,
+            		pPreviousCertContext)) != IntPtr.Zero)
             {
                 if (ContextHasPrivateKey(pPreviousCertContext))
                 {
@@ -493,18 +493,18 @@ namespace EASendMail
 			Unload();
 
             uint dwFlags = CERT_STORE_READONLY_FLAG;
-			IntPtr certFileww = Marshal.StringToBSTR(certFile);
-            IntPtr pt = new IntPtr(8);
-			_storeHandle = CryptoInterop.CertOpenStore(pt, 0, IntPtr.Zero, dwFlags, certFileww);
+			IntPtr certFilePtr = Marshal.StringToBSTR(certFile);
+            IntPtr providerType = new IntPtr(8);
+			_storeHandle = CryptoInterop.CertOpenStore(providerType, 0, IntPtr.Zero, dwFlags, certFilePtr);
 
 			Int32 iErr = CryptoInterop.GetLastError();
-            Marshal.FreeBSTR(certFileww);
+            Marshal.FreeBSTR(certFilePtr);
 			if (_storeHandle == IntPtr.Zero)
 				throw new System.ComponentModel.Win32Exception(iErr);
 
-			IntPtr pCertContext = (IntPtr)IntPtr.Zero;
+			IntPtr pCertContext = IntPtr.Zero;
 			IntPtr pPrevCertContext = IntPtr.Zero;
-			ArrayList _certs_neo = new System.Collections.ArrayList();;
+			ArrayList certs = new System.Collections.ArrayList();
 			while (true)
 			{
 			  	pCertContext = CryptoInterop.CertFindCertificateInStore(
@@ -512,64 +512,64 @@ namespace EASendMail
 						CryptoInterop.X509AsnEncoding | CryptoInterop.Pkcs7AsnEncoding,
 						0, 
 						CERT_FIND_ANY,
-						(IntPtr)IntPtr.Zero,
+						IntPtr.Zero,
 						pPrevCertContext	);
 
 				if (pCertContext == IntPtr.Zero)
 					break;
 
 				pPrevCertContext = pCertContext;
-				_certs_neo.Add(CryptoInterop.CertDuplicateCertificateContext(pCertContext));
+				certs.Add(CryptoInterop.CertDuplicateCertificateContext(pCertContext));
 				pCertContext = IntPtr.Zero;
 			}
 
 			
 			// can not find certificate
-			if (_certs_neo.Count == 0)
+			if (certs.Count == 0)
 			{
 				Unload();
 				throw new System.ComponentModel.Win32Exception((int)CRYPT_E_NOT_FOUND);
 			}
 
 			// only 1 certificate, don't verify it
-			if (_certs_neo.Count == 1)
+			if (certs.Count == 1)
 			{
-				_certHandle = (IntPtr)_certs_neo[0];
+				_certHandle = (IntPtr)certs[0];
 				return;
 			}
 
 			// we have to find mailbox certificate
-			int n = _certs_neo.Count;
-			ArrayList _remained_issuerCerts = new System.Collections.ArrayList();
+			int n = certs.Count;
+			ArrayList issuerCerts = new System.Collections.ArrayList();
 			
 			for (int i = 0; i < n; i++)
 			{
-				IntPtr pMe = (IntPtr)_certs_neo[i];
+				IntPtr pMe = (IntPtr)certs[i];
 			
 				UInt32 flag = 0;
-				IntPtr pPrevMe = (IntPtr)IntPtr.Zero;
+				IntPtr pPrevMe = IntPtr.Zero;
 				pPrevMe = CryptoInterop.CertGetIssuerCertificateFromStore(
                             _storeHandle,
                             pMe,
-                            (IntPtr)IntPtr.Zero,
+                            IntPtr.Zero,
                             ref flag );
-				if ( pPrevMe != (IntPtr)IntPtr.Zero )
+				if ( pPrevMe != IntPtr.Zero )
 				{	
 					// collect all signed me certificates
-					_remained_issuerCerts.Add( pPrevMe );
+					issuerCerts.Add( pPrevMe );
                 }
 			}
 
-			// find mailbox certificate in remain of certs_new, 
-			//   we dispach issuers from certs_new
+			// find mailbox certificate in remain of certs, 
+			//   we dispach issuers from certs
 			for (int j = n-1; j >= 0; j--)
 			{
-				IntPtr pMe = (IntPtr)_certs_neo[j];
+				IntPtr pMe = (IntPtr)certs[j];
 
 				bool bMe = false;
-				for (int k = 0; k < _remained_issuerCerts.Count; k++)
+				for (int k = 0; k < issuerCerts.Count; k++)
 				{
-					IntPtr pIssuer = (IntPtr)_remained_issuerCerts[k];
+					IntPtr pIssuer = (IntPtr)issuerCerts[k];
 
 					if (pIssuer == pMe)
 					{
@@ -590,7 +590,7 @@ namespace EASendMail
 				{
 					_certHandle = pMe;
 
-					_certs_neo.RemoveAt(j);
+					certs.RemoveAt(j);
 					break;
 				}
 			}
@@ -598,35 +598,35 @@ namespace EASendMail
 			// find first certificate
 			if (_certHandle == IntPtr.Zero)
 			{
-				_certHandle = (IntPtr)_certs_neo[0];
-				_certs_neo.RemoveAt(0);
+				_certHandle = (IntPtr)certs[0];
+				certs.RemoveAt(0);
 			}
 
 			// remove some issuer certificate who is issuer for other publisher certificate
-			for (int x = 0; x < _certs_neo.Count; x++)
+			for (int x = 0; x < certs.Count; x++)
 			{
-				IntPtr pMe = (IntPtr)_certs_neo[x];
+				IntPtr pMe = (IntPtr)certs[x];
 				
 				CryptoInterop.CertFreeCertificateContext(pMe);
-				for (int y = 0; y < _remained_issuerCerts.Count; y++)
+				for (int y = 0; y < issuerCerts.Count; y++)
 				{
-					IntPtr pIssuer = (IntPtr)_remained_issuerCerts[y];
+					IntPtr pIssuer = (IntPtr)issuerCerts[y];
 					if (pIssuer == pMe)
 					{
-						_remained_issuerCerts.RemoveAt(y);
+						issuerCerts.RemoveAt(y);
 						break;
 					}
 				}
 			}
 
-			for (int d = 0; d < _remained_issuerCerts.Count; d++)
+			for (int d = 0; d < issuerCerts.Count; d++)
 			{
-				IntPtr pMe = (IntPtr)_remained_issuerCerts[d];
+				IntPtr pMe = (IntPtr)issuerCerts[d];
 				CryptoInterop.CertFreeCertificateContext(pMe);
 			}
 
-			_remained_issuerCerts.Clear();
-			_certs_neo.Clear();
+			issuerCerts.Clear();
+			certs.Clear();
 		}
 
 		public void LoadbySubject(string certFile, string findKey)
@@ -634,26 +634,26 @@ namespace EASendMail
 			Unload();
 
             uint dwFlags = CERT_STORE_READONLY_FLAG;
-			IntPtr certFileww = Marshal.StringToBSTR(certFile);
-            IntPtr pt = new IntPtr(8);
-			_storeHandle = CryptoInterop.CertOpenStore(pt, 0, IntPtr.Zero, dwFlags, certFileww);
+			IntPtr certFilePtr = Marshal.StringToBSTR(certFile);
+            IntPtr providerType = new IntPtr(8);
+			_storeHandle = CryptoInterop.CertOpenStore(providerType, 0, IntPtr.Zero, dwFlags, certFilePtr);
 
 			Int32 iErr = CryptoInterop.GetLastError();
-            Marshal.FreeBSTR(certFileww);
+            Marshal.FreeBSTR(certFilePtr);
 			if (_storeHandle == IntPtr.Zero)
 				throw new System.ComponentModel.Win32Exception(iErr);
 
 			// serach by subject
-			IntPtr subjectww = Marshal.StringToBSTR(findKey);
+			IntPtr subjectPtr = Marshal.StringToBSTR(findKey);
 		  	_certHandle = CryptoInterop.CertFindCertificateInStore(
 													_storeHandle, 
 													CryptoInterop.X509AsnEncoding | CryptoInterop.Pkcs7AsnEncoding,
 													0, 
 													CERT_FIND_SUBJECT_STR,
-													subjectww,
-													(IntPtr)IntPtr.Zero);
+													subjectPtr,
+													IntPtr.Zero);
 			iErr = CryptoInterop.GetLastError();
-            Marshal.FreeBSTR(subjectww);
+            Marshal.FreeBSTR(subjectPtr);
 			if (_certHandle == IntPtr.Zero)
 			{
 				Unload();
@@ -666,15 +666,15 @@ namespace EASendMail
 			Unload();
 
 			uint dwFlags = CERT_STORE_READONLY_FLAG;
-			IntPtr certFileww = Marshal.StringToBSTR(certFile);
-			IntPtr pt = new IntPtr(8);
-			_storeHandle = CryptoInterop.CertOpenStore(pt, 
+			IntPtr certFilePtr = Marshal.StringToBSTR(certFile);
+			IntPtr providerType = new IntPtr(8);
+			_storeHandle = CryptoInterop.CertOpenStore(providerType, 
 				0, 
                 IntPtr.Zero, 
-				dwFlags, certFileww );
+				dwFlags, certFilePtr );
 
 			Int32 iErr = CryptoInterop.GetLastError();
-            Marshal.FreeBSTR(certFileww);
+            Marshal.FreeBSTR(certFilePtr);
 			if (_storeHandle == IntPtr.Zero)
 				throw new System.ComponentModel.Win32Exception(iErr);
 
@@ -683,8 +683,8 @@ namespace EASendMail
 													CryptoInterop.X509AsnEncoding | CryptoInterop.Pkcs7AsnEncoding,
 													0, 
 													CERT_FIND_ANY,
-													(IntPtr)IntPtr.Zero,
-													(IntPtr)IntPtr.Zero);
+													IntPtr.Zero,
+													IntPtr.Zero);
 			if (_certHandle == IntPtr.Zero)
 			{
 				iErr = CryptoInterop.GetLastError();
@@ -714,15 +714,15 @@ namespace EASendMail
 				providerType = new IntPtr(CERT_STORE_PROV_LDAP);
 			}
 
-			IntPtr hLocMachineStore;
-			hLocMachineStore = CryptoInterop.CertOpenStore(	providerType, 
+			IntPtr hStore;
+			hStore = CryptoInterop.CertOpenStore(	providerType, 
 													0, IntPtr.Zero,
 													dwFlags, store);
             Int32 iErr = CryptoInterop.GetLastError();
-            if (hLocMachineStore == IntPtr.Zero && iErr == 5)
+            if (hStore == IntPtr.Zero && iErr == 5)
             {
                 dwFlags |= CERT_STORE_READONLY_FLAG;
-                hLocMachineStore = CryptoInterop.CertOpenStore(providerType,
+                hStore = CryptoInterop.CertOpenStore(providerType,
                                                         0, IntPtr.Zero,
                                                         dwFlags, store);
             }
@@ -730,39 +730,39 @@ namespace EASendMail
             iErr = CryptoInterop.GetLastError();
 			Marshal.FreeBSTR(store);
 
-			if (hLocMachineStore == IntPtr.Zero)
+			if (hStore == IntPtr.Zero)
 				throw new System.ComponentModel.Win32Exception(iErr);
 
 			System.Collections.ArrayList certs = new System.Collections.ArrayList();
-			IntPtr subjectww = Marshal.StringToBSTR(findKey);
-		  	IntPtr pCertContext = (IntPtr)IntPtr.Zero;
-			IntPtr pPrevCertContext = (IntPtr)IntPtr.Zero;
+			IntPtr subjectPtr = Marshal.StringToBSTR(findKey);
+		  	IntPtr pCertContext = IntPtr.Zero;
+			IntPtr pPrevCertContext = IntPtr.Zero;
 
 			while((pCertContext	= CryptoInterop.CertFindCertificateInStore(
-													hLocMachineStore, 
+													hStore, 
 													CryptoInterop.X509AsnEncoding | CryptoInterop.Pkcs7AsnEncoding,
 													0, 
 													CERT_FIND_SUBJECT_STR,
-													subjectww,
-													pPrevCertContext)) != (IntPtr)IntPtr.Zero)
+													subjectPtr,
+													pPrevCertContext)) != IntPtr.Zero)
 			{
 				Certificate c = new Certificate();
 				c.Handle = pCertContext;
-				c.Store = CryptoInterop.CertDuplicateStore(hLocMachineStore);
+				c.Store = CryptoInterop.CertDuplicateStore(hStore);
 
 				certs.Add(c);
 				pPrevCertContext = pCertContext;
 			}
 
 			iErr = CryptoInterop.GetLastError();
-			Marshal.FreeBSTR(subjectww);
+			Marshal.FreeBSTR(subjectPtr);
 
 			if (certs.Count == 0)
 			{
-				if (hLocMachineStore != IntPtr.Zero)
+				if (hStore != IntPtr.Zero)
 				{
-					CryptoInterop.CertCloseStore(hLocMachineStore, 0);
-					hLocMachineStore = IntPtr.Zero;
+					CryptoInterop.CertCloseStore(hStore, 0);
+					hStore = IntPtr.Zero;
 				}
 
 				throw new System.ComponentModel.Win32Exception(iErr);
@@ -777,15 +777,15 @@ namespace EASendMail
 				Certificate cert = certs[n] as Certificate;
 				IntPtr pCurrent = cert.Handle;
 				while((pPrev = CryptoInterop.CertGetIssuerCertificateFromStore(
-                            hLocMachineStore,
+                            hStore,
                             pCurrent,
                             pPrev,
-                            ref dwFlag )) != (IntPtr)IntPtr.Zero )
+                            ref dwFlag )) != IntPtr.Zero )
 				{
 					dwFlag = 0;
 					Certificate issuerCert = new Certificate();
 					issuerCert.Handle = pPrev;
-					issuerCert.Store = CryptoInterop.CertDuplicateStore(hLocMachineStore);
+					issuerCert.Store = CryptoInterop.CertDuplicateStore(hStore);
 					pCurrent = issuerCert.Handle;
 					cert._issuerCertificates.Add(issuerCert);
 					CryptoInterop.CertFreeCertificateContext(pPrev);
@@ -794,10 +794,10 @@ namespace EASendMail
 				}
 			}
 
-			if (hLocMachineStore != IntPtr.Zero)
+			if (hStore != IntPtr.Zero)
 			{
-				CryptoInterop.CertCloseStore(hLocMachineStore, 0);
-				hLocMachineStore = IntPtr.Zero;
+				CryptoInterop.CertCloseStore(hStore, 0);
+				hStore = IntPtr.Zero;
 			}
 
 			count = certs.Count;
@@ -873,16 +873,16 @@ namespace EASendMail
 				throw new System.ComponentModel.Win32Exception(iErr);
 
 			// serach by subject
-			IntPtr subjectww = Marshal.StringToBSTR(findKey);
+			IntPtr subjectPtr = Marshal.StringToBSTR(findKey);
 		  	_certHandle = CryptoInterop.CertFindCertificateInStore(
 													_storeHandle, 
 													CryptoInterop.X509AsnEncoding | CryptoInterop.Pkcs7AsnEncoding,
 													0, 
 													CERT_FIND_SUBJECT_STR,
-													subjectww,
-													(IntPtr)IntPtr.Zero);
+													subjectPtr,
+													IntPtr.Zero);
 			iErr = CryptoInterop.GetLastError();
-			Marshal.FreeBSTR(subjectww);
+			Marshal.FreeBSTR(subjectPtr);
 			if (_certHandle == IntPtr.Zero)
 			{
 				Unload();
@@ -893,7 +893,7 @@ namespace EASendMail
                 return;
 				
 			// find issuers
-			IntPtr pCert = (IntPtr)IntPtr.Zero;
+			IntPtr pCert = IntPtr.Zero;
 			UInt32 cnt = 0;
 			IntPtr pMe = _certHandle;
 
@@ -901,7 +901,7 @@ namespace EASendMail
                 _storeHandle,
                 pMe,
                 pCert,
-                ref cnt )) != (IntPtr)IntPtr.Zero)
+                ref cnt )) != IntPtr.Zero)
 			{
 				cnt = 0;
 				Certificate cert = new Certificate();
@@ -951,13 +951,13 @@ namespace EASendMail
 							objPtr, 
 							ref objSize))
 						{
-							CryptoInterop.DecryptMessageParams keyProvInfo = (CryptoInterop.DecryptMessageParams)Marshal.PtrToStructure( objPtr, typeof(CryptoInterop.DecryptMessageParams));
+							CryptoInterop.KeyProvInfo keyProvInfo = (CryptoInterop.KeyProvInfo)Marshal.PtrToStructure( objPtr, typeof(CryptoInterop.KeyProvInfo));
 							UInt32 deleteKeyFlags = _keyLocation == CertificateKeyLocation.CRYPT_MACHINE_KEYSET ? CRYPT_DELETEKEYSET | (uint)CertificateKeyLocation.CRYPT_MACHINE_KEYSET : CRYPT_DELETEKEYSET;
 							IntPtr provHandle = IntPtr.Zero;
 							CryptoInterop.CryptAcquireContextW( ref provHandle,
-								keyProvInfo.StructSize,
-								keyProvInfo.EncodingType,
-								keyProvInfo.CertStoreCount,
+								keyProvInfo.ContainerName,
+								keyProvInfo.ProviderName,
+								keyProvInfo.ProviderType,
 								deleteKeyFlags);
 						}
 						Marshal.FreeHGlobal(objPtr);

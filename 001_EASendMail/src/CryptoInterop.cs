@@ -43,13 +43,13 @@ namespace EASendMail
             public NameBlob Parameters;
         };
 
-        public struct CertStoreInfo
+        public struct CertContext
         {
-            public uint Size;
-            public IntPtr Provider;
-            public uint EncodingType;
-            public IntPtr Flags;
-            public IntPtr Parameters;
+            public uint CertEncodingType;
+            public IntPtr CertEncoded;
+            public uint CertEncodedLength;
+            public IntPtr CertInfo;
+            public IntPtr CertStore;
         }
 
         public struct SignMessageParams
@@ -87,8 +87,8 @@ namespace EASendMail
             public IntPtr CryptProvider;
             public AlgorithmIdentifier ContentEncryptionAlgorithm;
             public IntPtr EncryptionAuxInfo;
-            public uint RecipientCount;
-            public uint Recipients;
+            public uint Flags;
+            public uint InnerContentType;
         }
 
         public struct CertificateInfo
@@ -121,15 +121,15 @@ namespace EASendMail
             public UInt32 UnusedBits;
         };
 
-        public struct DecryptMessageParams
+        public struct KeyProvInfo
         {
-            public IntPtr StructSize;
-            public IntPtr EncodingType;
-            public uint CertStoreCount;
-            public uint CertStores;
+            public IntPtr ContainerName;
+            public IntPtr ProviderName;
+            public uint ProviderType;
             public uint Flags;
-            public IntPtr Reserved;
-            public uint Options;
+            public uint ProvParamCount;
+            public IntPtr ProvParams;
+            public uint KeySpec;
         }
 
         [DllImport("crypt32.dll",SetLastError = true)]
@@ -332,7 +332,7 @@ namespace EASendMail
                         cspm.HashAlgorithm.ObjectId = "2.16.840.1.101.3.4.2.3";
                         break;
                     case SignatureHashAlgorithmType.MD5:
-                        cspm.HashAlgorithm.ObjectId = "1.2.840.113549.2.5";
+                        cspm.HashAlgorithm.ObjectId = Md5Oid;
                         break;                    
                     default:
                         cspm.HashAlgorithm.ObjectId = "1.3.14.3.2.26";
@@ -341,7 +341,7 @@ namespace EASendMail
             }
             else 
             {
-                cspm.HashAlgorithm.ObjectId = "1.2.840.113549.2.5";
+                cspm.HashAlgorithm.ObjectId = Md5Oid;
                 switch (Algorithm) 
                 {
                     case SignatureHashAlgorithmType.SHA256:
@@ -354,7 +354,7 @@ namespace EASendMail
                         cspm.HashAlgorithm.ObjectId = "2.16.840.1.101.3.4.2.3";
                         break;
                     case SignatureHashAlgorithmType.MD5:
-                        cspm.HashAlgorithm.ObjectId = "1.2.840.113549.2.5";
+                        cspm.HashAlgorithm.ObjectId = Md5Oid;
                         break;                    
                     default:
                         cspm.HashAlgorithm.ObjectId = "1.3.14.3.2.26";
@@ -569,8 +569,8 @@ namespace EASendMail
             cpem.ContentEncryptionAlgorithm.Parameters.Length = 0;
             cpem.ContentEncryptionAlgorithm.Parameters.Data = System.IntPtr.Zero;
             cpem.EncryptionAuxInfo= System.IntPtr.Zero;
-            cpem.RecipientCount = 0;
-            cpem.Recipients = 0;
+            cpem.Flags = 0;
+            cpem.InnerContentType = 0;
 
             IntPtr pointerBinaryBlob = Marshal.AllocHGlobal(pMessage.Length);
             Marshal.Copy(pMessage, 0, pointerBinaryBlob, pMessage.Length);

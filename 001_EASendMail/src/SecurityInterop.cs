@@ -51,37 +51,37 @@ namespace EASendMail
         public static readonly int SecurityVersion = 2;
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int QuerySecurityPackageInfoW(IntPtr p0, ref IntPtr p1);
+        public static extern int QuerySecurityPackageInfoW(IntPtr pszPackageName, ref IntPtr ppPackageInfo);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int QuerySecurityPackageInfoA(IntPtr p0, ref IntPtr p1);
+        public static extern int QuerySecurityPackageInfoA(IntPtr pszPackageName, ref IntPtr ppPackageInfo);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Auto, SetLastError=true)]
-        public static extern int FreeContextBuffer(IntPtr p0);
+        public static extern int FreeContextBuffer(IntPtr pvContextBuffer);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int AcquireCredentialsHandleW(IntPtr p0, IntPtr p1, uint p2, IntPtr p3, IntPtr p4, IntPtr p5, IntPtr p6, ref SecHandle p7, IntPtr p8);
+        public static extern int AcquireCredentialsHandleW(IntPtr pszPrincipal, IntPtr pszPackage, uint fCredentialUse, IntPtr pvLogonId, IntPtr pAuthData, IntPtr pGetKeyFn, IntPtr pvGetKeyArgument, ref SecHandle phCredential, IntPtr ptsExpiry);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int InitializeSecurityContextW(ref SecHandle p0, IntPtr p1, IntPtr p2, uint p3, uint p4, uint p5, IntPtr p6, uint p7, ref SecHandle p8, IntPtr p9, ref uint p10, IntPtr p11);
+        public static extern int InitializeSecurityContextW(ref SecHandle phCredential, IntPtr phContext, IntPtr pszTargetName, uint fContextReq, uint reserved1, uint targetDataRep, IntPtr pInput, uint reserved2, ref SecHandle phNewContext, IntPtr pOutput, ref uint pfContextAttr, IntPtr ptsExpiry);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int CompleteAuthToken(ref SecHandle p0, IntPtr p1);
+        public static extern int CompleteAuthToken(ref SecHandle phContext, IntPtr pToken);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int DeleteSecurityContext(ref SecHandle p0);
+        public static extern int DeleteSecurityContext(ref SecHandle phContext);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-        public static extern int FreeCredentialsHandle(ref SecHandle p0);
+        public static extern int FreeCredentialsHandle(ref SecHandle phCredential);
 
         [DllImport("Secur32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern int QueryContextAttributes(ref SecHandle p0, uint p1, IntPtr p2);
+        public static extern int QueryContextAttributes(ref SecHandle phContext, uint ulAttribute, IntPtr pBuffer);
 
         [DllImport("Secur32.dll", EntryPoint = "EncryptMessage", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern int EncryptMessage(ref SecHandle p0, uint p1, ref SecBufferDesc p2, uint p3);
+        public static extern int EncryptMessage(ref SecHandle phContext, uint fQOP, ref SecBufferDesc pMessage, uint messageSeqNo);
 
         [DllImport("Secur32.dll", EntryPoint = "DecryptMessage", CharSet = CharSet.Unicode, SetLastError = true)]
-        public static extern int DecryptMessage(ref SecHandle p0, ref SecBufferDesc p1, uint p2, ref uint p3);
+        public static extern int DecryptMessage(ref SecHandle phContext, ref SecBufferDesc pMessage, uint messageSeqNo, ref uint pfQOP);
 
         public struct SecHandle
         {
