@@ -34,27 +34,27 @@ namespace EASendMail
 		/// <summary>
 		/// Certificate file
 		/// </summary>
-		private string m_clientCertificatFile = "";
+		private string m_clientCertificateFile = "";
 
 		/// <summary>
 		/// Client certificate file password
 		/// </summary>
-		private string m_clientCertificatFilePwd = "";
+		private string m_clientCertificateFilePwd = "";
 
 		/// <summary>
 		/// Client certificate store
 		/// </summary>
-		private string m_clientCertificatStore = "";
+		private string m_clientCertificateStore = "";
 
 		/// <summary>
 		/// Client certificate store name
 		/// </summary>
-		private string m_clientCertificatStoreName = "";
+		private string m_clientCertificateStoreName = "";
 
 		/// <summary>
 		/// Client certificate subject name
 		/// </summary>
-		private string m_clientCertificatSubjectName = "";
+		private string m_clientCertificateSubjectName = "";
 
 
 		/// <summary>
@@ -65,7 +65,7 @@ namespace EASendMail
 		/// <summary>
 		/// Second signature domain name
 		/// </summary>
-		private string m_sDKIMDomain = "";
+		private string m_sDomainKeyDomain = "";
 
 		/// <summary>
 		/// Selector
@@ -75,17 +75,17 @@ namespace EASendMail
 		/// <summary>
 		/// Second signature selector
 		/// </summary>
-		private string m_sDKIMSelector = "";
+		private string m_sDomainKeySelector = "";
 
 		/// <summary>
 		///  Second signature certificate file
 		/// </summary>
-		private string m_DKIMcertificatFile = "";
+		private string m_domainKeyCertificateFile = "";
 
 		/// <summary>
 		/// Second signature certificate file password
 		/// </summary>
-		private string m_DKIMcertificatFilePwd = "";
+		private string m_domainKeyCertificateFilePwd = "";
 
 		/// <summary>
 		/// Signed part headers, seperate with ':'
@@ -120,7 +120,7 @@ namespace EASendMail
 			}
 			set
 			{
-				m_sCanonicalization = value;;
+				m_sCanonicalization = value;
 			}
 		}
 
@@ -161,11 +161,11 @@ namespace EASendMail
 		{
 			get
 			{
-				return m_clientCertificatFile;
+				return m_clientCertificateFile;
 			}
 			set
 			{
-				m_clientCertificatFile = value;
+				m_clientCertificateFile = value;
 			}
 		}
 
@@ -176,11 +176,11 @@ namespace EASendMail
 		{
 			get
 			{
-				return m_clientCertificatFilePwd;
+				return m_clientCertificateFilePwd;
 			}
 			set
 			{
-				m_clientCertificatFilePwd = value;
+				m_clientCertificateFilePwd = value;
 			}
 		}
 
@@ -191,11 +191,11 @@ namespace EASendMail
 		{
 			get
 			{
-				return m_clientCertificatStore;
+				return m_clientCertificateStore;
 			}
 			set
 			{
-				m_clientCertificatStore = value;
+				m_clientCertificateStore = value;
 			}
 		}
 
@@ -206,11 +206,11 @@ namespace EASendMail
 		{
 			get
 			{
-				return m_clientCertificatStoreName;
+				return m_clientCertificateStoreName;
 			}
 			set
 			{
-				m_clientCertificatStoreName = value;
+				m_clientCertificateStoreName = value;
 			}
 		}
 
@@ -221,11 +221,11 @@ namespace EASendMail
 		{
 			get
 			{
-				return m_clientCertificatSubjectName;
+				return m_clientCertificateSubjectName;
 			}
 			set
 			{
-				m_clientCertificatSubjectName = value;
+				m_clientCertificateSubjectName = value;
 			}
 		}
 
@@ -266,13 +266,13 @@ namespace EASendMail
 		{
 			get 
 			{
-				if (0 == m_sDKIMDomain.Length)
+				if (0 == m_sDomainKeyDomain.Length)
 				{
 					return m_sDomain;
 				}
-				return m_sDKIMDomain;
+				return m_sDomainKeyDomain;
 			}
-			set { m_sDKIMDomain = value; }
+			set { m_sDomainKeyDomain = value; }
 		}
 
 		/// <summary>
@@ -282,13 +282,13 @@ namespace EASendMail
 		{
 			get 
 			{ 
-				if (0 == m_sDKIMSelector.Length)
+				if (0 == m_sDomainKeySelector.Length)
 				{
 					return m_sSelector;
 				}
-				return m_sDKIMSelector; 
+				return m_sDomainKeySelector; 
 			}
-			set { m_sDKIMSelector = value; }
+			set { m_sDomainKeySelector = value; }
 		}
 
 
@@ -299,14 +299,14 @@ namespace EASendMail
 		{
 			get 
 			{ 
-				if (0 == m_DKIMcertificatFile.Length)
+				if (0 == m_domainKeyCertificateFile.Length)
 				{
-					return m_clientCertificatFile;
+					return m_clientCertificateFile;
 				}
 
-				return m_DKIMcertificatFile;
+				return m_domainKeyCertificateFile;
 			}
-			set { m_DKIMcertificatFile = value; }
+			set { m_domainKeyCertificateFile = value; }
 		}
 
 		/// <summary>
@@ -316,13 +316,13 @@ namespace EASendMail
 		{
 			get 
 			{
-				if (0 == m_DKIMcertificatFilePwd.Length)
+				if (0 == m_domainKeyCertificateFilePwd.Length)
 				{
-                    return m_clientCertificatFilePwd;
+                    return m_clientCertificateFilePwd;
 				}
-				return m_DKIMcertificatFilePwd;
+				return m_domainKeyCertificateFilePwd;
 			}
-			set { m_DKIMcertificatFilePwd = value; }
+			set { m_domainKeyCertificateFilePwd = value; }
 		}
 
 		/// <summary> 
@@ -388,9 +388,9 @@ namespace EASendMail
 		/// Read signature settings from a header string, construct a SignatureSettings object.
 		/// </summary>
 		/// <param name="strDomainKeys">DomainKey string</param>
-		/// <param name="strDKIMid">suffix appended to each setting name</param>
+		/// <param name="strSuffix">suffix appended to each setting name</param>
 		/// <returns>SignatureSettings object</returns>
-		public static SignatureSettings Parse(string strDomainKeys, string strDKIMid)
+		public static SignatureSettings Parse(string strDomainKeys, string strSuffix)
 		{
 			SignatureSettings oDomainKeys = new SignatureSettings();
 			ByteCursor oHeaders = (ByteCursor)strDomainKeys;
@@ -420,37 +420,37 @@ namespace EASendMail
 				oHeaders = ByteCursor.Advance(oHeaders, 3);
 			}
 
-			MimeUtils.ReadHeaderByName(oHeaders, "dk_s" + strDKIMid, ref strSelector, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "dk_s" + strSuffix, ref strSelector, ref start, ref end);
 			oDomainKeys.m_sSelector = strSelector;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "dk_d" + strDKIMid, ref strDomain, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "dk_d" + strSuffix, ref strDomain, ref start, ref end);
 			oDomainKeys.m_sDomain = strDomain;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "PFXPath" + strDKIMid, ref strPfxPath, ref start, ref end);
-			oDomainKeys.m_clientCertificatFile = strPfxPath;
+			MimeUtils.ReadHeaderByName(oHeaders, "PFXPath" + strSuffix, ref strPfxPath, ref start, ref end);
+			oDomainKeys.m_clientCertificateFile = strPfxPath;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "PFXPassword" + strDKIMid, ref strPfxPassword, ref start, ref end);
-			oDomainKeys.m_clientCertificatFilePwd = strPfxPassword;
+			MimeUtils.ReadHeaderByName(oHeaders, "PFXPassword" + strSuffix, ref strPfxPassword, ref start, ref end);
+			oDomainKeys.m_clientCertificateFilePwd = strPfxPassword;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "CertStore" + strDKIMid, ref strCertStore, ref start, ref end);
-			oDomainKeys.m_clientCertificatStore = strCertStore;
+			MimeUtils.ReadHeaderByName(oHeaders, "CertStore" + strSuffix, ref strCertStore, ref start, ref end);
+			oDomainKeys.m_clientCertificateStore = strCertStore;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "CertStoreName" + strDKIMid, ref strCertStoreName, ref start, ref end);
-			oDomainKeys.m_clientCertificatStoreName = strCertStoreName;
+			MimeUtils.ReadHeaderByName(oHeaders, "CertStoreName" + strSuffix, ref strCertStoreName, ref start, ref end);
+			oDomainKeys.m_clientCertificateStoreName = strCertStoreName;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "CertSubjectName" + strDKIMid, ref strCertSubjectName, ref start, ref end);
-			oDomainKeys.m_clientCertificatSubjectName = strCertSubjectName;
+			MimeUtils.ReadHeaderByName(oHeaders, "CertSubjectName" + strSuffix, ref strCertSubjectName, ref start, ref end);
+			oDomainKeys.m_clientCertificateSubjectName = strCertSubjectName;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "DKIM" + strDKIMid, ref strDkim, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "DKIM" + strSuffix, ref strDkim, ref start, ref end);
 			oDomainKeys.m_bEnableDKIM = (0 != string.Compare(strDkim, "no", true));
 
-			MimeUtils.ReadHeaderByName(oHeaders, "DomainKey" + strDKIMid, ref strDomainKey, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "DomainKey" + strSuffix, ref strDomainKey, ref start, ref end);
 			oDomainKeys.m_bEnableDomainKey = (0 != string.Compare(strDomainKey, "no", true));
 
-			MimeUtils.ReadHeaderByName(oHeaders, "method" + strDKIMid, ref strMethod, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "method" + strSuffix, ref strMethod, ref start, ref end);
 			oDomainKeys.m_sCanonicalization = strMethod;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "SignPart" + strDKIMid, ref strSignPart, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "SignPart" + strSuffix, ref strSignPart, ref start, ref end);
 			oDomainKeys.m_bSignPart = false;
 			try
 			{
@@ -461,10 +461,10 @@ namespace EASendMail
 				oDomainKeys.m_bSignPart = false;
 			}
 
-			MimeUtils.ReadHeaderByName(oHeaders, "SignedHeader" + strDKIMid, ref strSignedHeader, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "SignedHeader" + strSuffix, ref strSignedHeader, ref start, ref end);
 			oDomainKeys.m_sHeaders = strSignedHeader;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "SignLength" + strDKIMid, ref strSignLength, ref start, ref end);
+			MimeUtils.ReadHeaderByName(oHeaders, "SignLength" + strSuffix, ref strSignLength, ref start, ref end);
 			oDomainKeys.m_iSignLength = 0;
 			try
 			{
@@ -475,17 +475,17 @@ namespace EASendMail
 				oDomainKeys.m_iSignLength = 0;
 			}
 
-			MimeUtils.ReadHeaderByName(oHeaders, "dkm_s" + strDKIMid, ref strDkmSelector, ref start, ref end);
-			oDomainKeys.m_sDKIMSelector = strDkmSelector;
+			MimeUtils.ReadHeaderByName(oHeaders, "dkm_s" + strSuffix, ref strDkmSelector, ref start, ref end);
+			oDomainKeys.m_sDomainKeySelector = strDkmSelector;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "dkm_d" + strDKIMid, ref strDkmDomain, ref start, ref end);
-			oDomainKeys.m_sDKIMDomain = strDkmDomain;
+			MimeUtils.ReadHeaderByName(oHeaders, "dkm_d" + strSuffix, ref strDkmDomain, ref start, ref end);
+			oDomainKeys.m_sDomainKeyDomain = strDkmDomain;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "dkmPFXPath" + strDKIMid, ref strDkmPfxPath, ref start, ref end);
-			oDomainKeys.m_DKIMcertificatFile = strDkmPfxPath;
+			MimeUtils.ReadHeaderByName(oHeaders, "dkmPFXPath" + strSuffix, ref strDkmPfxPath, ref start, ref end);
+			oDomainKeys.m_domainKeyCertificateFile = strDkmPfxPath;
 
-			MimeUtils.ReadHeaderByName(oHeaders, "dkmPFXPassword" + strDKIMid, ref strDkmPfxPassword, ref start, ref end);
-			oDomainKeys.m_DKIMcertificatFilePwd = strDkmPfxPassword;
+			MimeUtils.ReadHeaderByName(oHeaders, "dkmPFXPassword" + strSuffix, ref strDkmPfxPassword, ref start, ref end);
+			oDomainKeys.m_domainKeyCertificateFilePwd = strDkmPfxPassword;
 
 			return oDomainKeys;
 		}
