@@ -227,23 +227,23 @@ namespace EASendMail
 				ipv4 <<= 8*i;
 				ip += ipv4;
 			}
-			IntPtr ip_addrs = Marshal.AllocHGlobal(128);
-			Marshal.WriteInt32(ip_addrs, 0, 1); // ip array size
-			Marshal.WriteInt32(ip_addrs, 4, unchecked((int)ip));	// ip data
+			IntPtr serverList = Marshal.AllocHGlobal(128);
+			Marshal.WriteInt32(serverList, 0, 1); // ip array size
+			Marshal.WriteInt32(serverList, 4, unchecked((int)ip));	// ip data
 			
 			IntPtr pQueryResultsSet = IntPtr.Zero; 
-			IntPtr host_bstr = Marshal.StringToBSTR(host); 
+			IntPtr hostPtr = Marshal.StringToBSTR(host); 
 
-			int Ret = DnsQuery(host_bstr, DnsRecordType.Mx,
-				DnsQueryOptions.None, ip_addrs, ref pQueryResultsSet, 
+			int ret = DnsQuery(hostPtr, DnsRecordType.Mx,
+				DnsQueryOptions.None, serverList, ref pQueryResultsSet, 
 				IntPtr.Zero);
 
-			Marshal.FreeHGlobal(ip_addrs);
-			Marshal.FreeBSTR(host_bstr);
+			Marshal.FreeHGlobal(serverList);
+			Marshal.FreeBSTR(hostPtr);
 			
-			if (Ret != 0) 
+			if (ret != 0) 
 			{
-				if (Ret == 9501)
+				if (ret == 9501)
 				{
 					// try looking for a "A" record
 					IPHostEntry entry = Dns.GetHostEntry(host);
@@ -251,7 +251,7 @@ namespace EASendMail
 					aServers[0] = new SmtpServer(host);
 					return aServers;
 				}
-				throw new Win32Exception(Ret);
+				throw new Win32Exception(ret);
 			}
 
 			bool is64 = (8 == Marshal.SizeOf(IntPtr.Zero));
@@ -336,17 +336,17 @@ namespace EASendMail
 			host = host.Trim();
 	
 			IntPtr pQueryResultsSet = IntPtr.Zero; 
-			IntPtr host_bstr = Marshal.StringToBSTR(host); 
+			IntPtr hostPtr = Marshal.StringToBSTR(host); 
 
-			int Ret = DnsQuery(host_bstr, DnsRecordType.Mx,
+			int ret = DnsQuery(hostPtr, DnsRecordType.Mx,
 				DnsQueryOptions.None, IntPtr.Zero, ref pQueryResultsSet, 
 				IntPtr.Zero);
 
-			Marshal.FreeBSTR(host_bstr);
+			Marshal.FreeBSTR(hostPtr);
 			
-			if (Ret != 0) 
+			if (ret != 0) 
 			{
-				if (Ret == 9501)
+				if (ret == 9501)
 				{
 					// try looking for a "A" record
 					IPHostEntry entry = Dns.GetHostEntry(host);
@@ -354,7 +354,7 @@ namespace EASendMail
 					aServers[0] = new SmtpServer(host);
 					return aServers;
 				}
-				throw new Win32Exception(Ret);
+				throw new Win32Exception(ret);
 			}
 
 			bool is64 = (8 == Marshal.SizeOf(IntPtr.Zero));

@@ -35,7 +35,7 @@ namespace EASendMail
             string filename,
             uint desiredAccess,
             uint shareMode,
-            IntPtr security_attibutes,
+            IntPtr securityAttributes,
             uint creationDisposition,
             uint flagsAndAttributes,
             IntPtr templateFile);
@@ -117,13 +117,13 @@ namespace EASendMail
             // copy the header struct
             IntPtr headerptr = Marshal.AllocHGlobal(PipeClient.HeaderSize);
             System.Runtime.InteropServices.Marshal.Copy(headerBuffer, 0, headerptr, PipeClient.HeaderSize);
-            int msgtype = System.Runtime.InteropServices.Marshal.ReadInt32(headerptr);
-            int msgversion = System.Runtime.InteropServices.Marshal.ReadInt32(PipeClient.OffsetPointer(headerptr, 4));
+            int signature = System.Runtime.InteropServices.Marshal.ReadInt32(headerptr);
+            int kind = System.Runtime.InteropServices.Marshal.ReadInt32(PipeClient.OffsetPointer(headerptr, 4));
             int msgsize = System.Runtime.InteropServices.Marshal.ReadInt32(PipeClient.OffsetPointer(headerptr, 8));
 
             // fill the message structure
-            msg.Header.Signature = IPAddress.NetworkToHostOrder(msgtype);
-            msg.Header.Kind = (PacketKind)IPAddress.NetworkToHostOrder(msgversion);
+            msg.Header.Signature = IPAddress.NetworkToHostOrder(signature);
+            msg.Header.Kind = (PacketKind)IPAddress.NetworkToHostOrder(kind);
             msg.Header.Size = IPAddress.NetworkToHostOrder(msgsize);
             Marshal.FreeHGlobal(headerptr);
 
@@ -132,7 +132,7 @@ namespace EASendMail
             this.ReadBytes(headerBuffer, 0, msg.Header.Size);
             msg.BodyLength = msg.Header.Size - 4;
 
-            msg.data = System.Text.Encoding.Default.GetString(headerBuffer, 4, msg.BodyLength);
+            msg.Data = System.Text.Encoding.Default.GetString(headerBuffer, 4, msg.BodyLength);
             return msg;
         }
 
@@ -180,22 +180,22 @@ namespace EASendMail
         }
 
         /// <summary>
-        /// Get a new IntPtr using mv offset
+        /// Get a new IntPtr using an offset
         /// </summary>
         /// <param name="ptr">Original IntPtr</param>
-        /// <param name="mv">offset memory</param>
+        /// <param name="offset">offset in bytes</param>
         /// <returns></returns>
-        private static System.IntPtr OffsetPointer(System.IntPtr ptr, int mv)
+        private static System.IntPtr OffsetPointer(System.IntPtr ptr, int offset)
         {
             int os32;
             long os64;
             if (Marshal.SizeOf(typeof(System.IntPtr)) == Marshal.SizeOf(typeof(System.Int32)))
             {
-                os32 = ptr.ToInt32() + mv;
+                os32 = ptr.ToInt32() + offset;
                 return new System.IntPtr(os32);
             }
 
-            os64 = ptr.ToInt64() + mv;
+            os64 = ptr.ToInt64() + offset;
             return new System.IntPtr(os64);
         }
 
@@ -206,8 +206,8 @@ namespace EASendMail
         //   instanceid:
         public void SendInstance(string instanceid)
         {
-            int msgtype = IPAddress.HostToNetworkOrder(PipeClient.ProtocolSignature);
-            int msgMagic = IPAddress.HostToNetworkOrder(8);
+            int msgSignature = IPAddress.HostToNetworkOrder(PipeClient.ProtocolSignature);
+            int msgKind = IPAddress.HostToNetworkOrder((int)PacketKind.Instance);
 
             string instMsg = string.Format("inst: {0}\r\n", instanceid);
 
@@ -220,8 +220,8 @@ namespace EASendMail
             // Prepare identity message header
             IntPtr headerptr = Marshal.AllocHGlobal(16);
 
-            System.Runtime.InteropServices.Marshal.WriteInt32(headerptr, msgtype);
-            System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgMagic);
+            System.Runtime.InteropServices.Marshal.WriteInt32(headerptr, msgSignature);
+            System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgKind);
             System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 8), msgsize);
             System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 12), rawsize);
 
@@ -249,19 +249,19 @@ namespace EASendMail
         //     Email Message
         public void SendMessage(SmtpServer server, byte[] emldata)
         {
-            int msgtype = IPAddress.HostToNetworkOrder(PipeClient.ProtocolSignature);
-            int msgMagic = IPAddress.HostToNetworkOrder(1);
+            int msgSignature = IPAddress.HostToNetworkOrder(PipeClient.ProtocolSignature);
+            int msgKind = IPAddress.HostToNetworkOrder((int)PacketKind.Mail);
 
             int totalsize = emldata.Length;
-            byte[] SmtpServerMsg = null;
+            byte[] serverHeader = null;
             if (server != null)
             {
-                SmtpServerMsg = PipeClient.BuildServerHeader(server);
+                serverHeader = PipeClient.BuildServerHeader(server);
             }
 
-            if (SmtpServerMsg != null)
+            if (serverHeader != null)
             {
-                totalsize += SmtpServerMsg.Length;
+                totalsize += serverHeader.Length;
             }
 
             int msgsize = IPAddress.HostToNetworkOrder(4 + totalsize);
@@ -270,8 +270,8 @@ namespace EASendMail
             // Prepare send message header
             IntPtr headerptr = Marshal.AllocHGlobal(16);
 
-            System.Runtime.InteropServices.Marshal.WriteInt32(headerptr, msgtype);
-            System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgMagic);
+            System.Runtime.InteropServices.Marshal.WriteInt32(headerptr, msgSignature);
+            System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgKind);
             System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 8), msgsize);
             System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 12), rawsize);
 
@@ -282,9 +282,9 @@ namespace EASendMail
 
             this.WriteBytes(headerBuffer, 0, headerBuffer.Length);
 
-            if (SmtpServerMsg != null)
+            if (serverHeader != null)
             {
-                this.WriteBytes(SmtpServerMsg, 0, SmtpServerMsg.Length);
+                this.WriteBytes(serverHeader, 0, serverHeader.Length);
             }
 
             this.WriteBytes(emldata, 0, emldata.Length);
@@ -311,13 +311,13 @@ namespace EASendMail
             {
                 protocol = server.Protocol;
             }
-            byte[] data = mail.u_EncodedContent(protocol);
+            byte[] data = mail.GetEncodedContent(protocol);
 
             if (dkfile.Length > 0)
                 mail.Headers.ReplaceHeader("X-DK-File", dkfile);
 
-            int msgtype = IPAddress.HostToNetworkOrder(PipeClient.ProtocolSignature);
-            int msgMagic = IPAddress.HostToNetworkOrder(1);
+            int msgSignature = IPAddress.HostToNetworkOrder(PipeClient.ProtocolSignature);
+            int msgKind = IPAddress.HostToNetworkOrder((int)PacketKind.Mail);
 
             int totalsize = data.Length;
 
@@ -333,16 +333,16 @@ namespace EASendMail
                 totalsize += bDK.Length;
             }
 
-            byte[] SmtpServerMsg = null;
+            byte[] serverHeader = null;
 
             if (server != null)
             {
-                SmtpServerMsg = PipeClient.BuildServerHeader(server);
+                serverHeader = PipeClient.BuildServerHeader(server);
             }
 
-            if (SmtpServerMsg != null)
+            if (serverHeader != null)
             {
-                totalsize += SmtpServerMsg.Length;
+                totalsize += serverHeader.Length;
             }
 
             string senderheader = "";
@@ -405,8 +405,8 @@ namespace EASendMail
             // Prepare send message header
             IntPtr headerptr = Marshal.AllocHGlobal(16);
 
-            Marshal.WriteInt32(headerptr, msgtype);
-            Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgMagic);
+            Marshal.WriteInt32(headerptr, msgSignature);
+            Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgKind);
             Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 8), msgsize);
             Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 12), rawsize);
 
@@ -417,9 +417,9 @@ namespace EASendMail
                 size += bDK.Length;
             }
 
-            if (SmtpServerMsg != null)
+            if (serverHeader != null)
             {
-                size += SmtpServerMsg.Length;
+                size += serverHeader.Length;
             }
 
             size += bCharset.Length;
@@ -448,10 +448,10 @@ namespace EASendMail
                 opos += bDK.Length;
             }
 
-            if (SmtpServerMsg != null)
+            if (serverHeader != null)
             {
-                Buffer.BlockCopy(SmtpServerMsg, 0, headerBuffer, opos, SmtpServerMsg.Length);
-                opos += SmtpServerMsg.Length;
+                Buffer.BlockCopy(serverHeader, 0, headerBuffer, opos, serverHeader.Length);
+                opos += serverHeader.Length;
             }
 
             Buffer.BlockCopy(bCharset, 0, headerBuffer, opos, bCharset.Length);
@@ -485,15 +485,15 @@ namespace EASendMail
         public void WritePacket(PipePacket msg)
         {
             msg.Header.Signature = PipeClient.ProtocolSignature;
-            int msgtype = IPAddress.HostToNetworkOrder(msg.Header.Signature);
-            int msgMagic = IPAddress.HostToNetworkOrder((int)msg.Header.Kind);
+            int msgSignature = IPAddress.HostToNetworkOrder(msg.Header.Signature);
+            int msgKind = IPAddress.HostToNetworkOrder((int)msg.Header.Kind);
             int msgsize = IPAddress.HostToNetworkOrder(msg.Header.Size);
             int msgdatasize = IPAddress.HostToNetworkOrder(msg.BodyLength);
 
             IntPtr headerptr = Marshal.AllocHGlobal(16);
 
-            System.Runtime.InteropServices.Marshal.WriteInt32(headerptr, msgtype);
-            System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgMagic);
+            System.Runtime.InteropServices.Marshal.WriteInt32(headerptr, msgSignature);
+            System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 4), msgKind);
             System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 8), msgsize);
             System.Runtime.InteropServices.Marshal.WriteInt32(PipeClient.OffsetPointer(headerptr, 12), msgdatasize);
 
@@ -502,7 +502,7 @@ namespace EASendMail
             System.Runtime.InteropServices.Marshal.Copy(headerptr, headerBuffer, 0, 16);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(headerptr);
 
-            byte[] data = System.Text.Encoding.Default.GetBytes(msg.data);
+            byte[] data = System.Text.Encoding.Default.GetBytes(msg.Data);
 
             this.WriteBytes(headerBuffer, 0, headerBuffer.Length);
             this.WriteBytes(data, 0, data.Length);
@@ -534,12 +534,12 @@ namespace EASendMail
                 else
                     total = left;
 
-                IntPtr send_ptr = Marshal.AllocHGlobal(total);
-                System.Runtime.InteropServices.Marshal.Copy(buffer, offset + (size - left), send_ptr, total);
+                IntPtr sendPtr = Marshal.AllocHGlobal(total);
+                System.Runtime.InteropServices.Marshal.Copy(buffer, offset + (size - left), sendPtr, total);
 
                 dwWritten = 0;
-                WriteFile(this.pipeHandle, send_ptr, (uint)total, ref dwWritten, IntPtr.Zero);
-                Marshal.FreeHGlobal(send_ptr);
+                WriteFile(this.pipeHandle, sendPtr, (uint)total, ref dwWritten, IntPtr.Zero);
+                Marshal.FreeHGlobal(sendPtr);
 
                 if (dwWritten == 0)
                 {
@@ -570,16 +570,16 @@ namespace EASendMail
                 uint dwNeedRead = 0;
                 uint dwRead = (uint)(size - len);
 
-                IntPtr read_ptr = Marshal.AllocHGlobal((int)dwRead);
-                ReadFile(this.pipeHandle, read_ptr, dwRead, ref dwNeedRead, IntPtr.Zero);
+                IntPtr readPtr = Marshal.AllocHGlobal((int)dwRead);
+                ReadFile(this.pipeHandle, readPtr, dwRead, ref dwNeedRead, IntPtr.Zero);
                 if (dwNeedRead == 0)
                 {
-                    Marshal.FreeHGlobal(read_ptr);
+                    Marshal.FreeHGlobal(readPtr);
                     throw new Win32Exception(CryptoInterop.GetLastError());
                 }
 
-                System.Runtime.InteropServices.Marshal.Copy(read_ptr, buffer, offset + len, (int)dwNeedRead);
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(read_ptr);
+                System.Runtime.InteropServices.Marshal.Copy(readPtr, buffer, offset + len, (int)dwNeedRead);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(readPtr);
                 len += (int)dwNeedRead;
             } while (len < size);
 	    }
@@ -610,7 +610,7 @@ namespace EASendMail
         {
             public PacketHeader Header;
             public int BodyLength;
-            public string data;
+            public string Data;
         }
 
         // 总结:

@@ -88,15 +88,15 @@ namespace EASendMail
             }
 
             ByteCursor nearest = null;
-            ByteCursor oPos = array.Copy();
+            ByteCursor pos = array.Copy();
 
             for (;
-                (nearest = oPos.IndexOfAny(" \t")) != null;
-                oPos = nearest
+                (nearest = pos.IndexOfAny(" \t")) != null;
+                pos = nearest
                 )
             {
-                result.Append(oPos, ByteCursor.Distance(nearest, oPos));
-                oPos = null;
+                result.Append(pos, ByteCursor.Distance(nearest, pos));
+                pos = null;
 
                 while (nearest.Value == (byte)' ' || nearest.Value == (byte)'\t')
                 {
@@ -114,9 +114,9 @@ namespace EASendMail
                 }
             }
 
-            if (oPos != null)
+            if (pos != null)
             {
-                result.Append(oPos);
+                result.Append(pos);
             }
 
             return result;
@@ -134,15 +134,15 @@ namespace EASendMail
             }
 
             ByteCursor nearest = null;
-            ByteCursor oPos = (ByteCursor)data;
+            ByteCursor pos = (ByteCursor)data;
 
             for (;
-                (nearest = oPos.IndexOfAny(" \t")) != null;
-                oPos = nearest.Copy()
+                (nearest = pos.IndexOfAny(" \t")) != null;
+                pos = nearest.Copy()
                 )
             {
-                result.Append(oPos, ByteCursor.Distance(nearest, oPos));
-                oPos = null;
+                result.Append(pos, ByteCursor.Distance(nearest, pos));
+                pos = null;
 
                 while (nearest.Value == (byte)' ' || nearest.Value == (byte)'\t')
                 {
@@ -155,9 +155,9 @@ namespace EASendMail
                 }
             }
 
-            if (oPos != null)
+            if (pos != null)
             {
-                result.Append(oPos);
+                result.Append(pos);
             }
 
             return result;
@@ -169,39 +169,39 @@ namespace EASendMail
             ByteCursor source = (ByteCursor)data;
             ByteCursor lineStart = source.Copy();
 
-            ByteCursor po = lineStart.Copy();
-            ByteCursor oEnd = ByteCursor.Advance(source, data.Length);
-            while (po < oEnd)
+            ByteCursor pos = lineStart.Copy();
+            ByteCursor end = ByteCursor.Advance(source, data.Length);
+            while (pos < end)
             {
-                if(po.Value == '\r' || po.Value == '\n')
+                if(pos.Value == '\r' || pos.Value == '\n')
                 {
-                    result.Append(lineStart, ByteCursor.Distance(po , lineStart));
+                    result.Append(lineStart, ByteCursor.Distance(pos , lineStart));
 	                result.Append("\r\n");
 	                lineStart = null;
 
-	                if(po.Value == '\r')
+	                if(pos.Value == '\r')
 	                {
-		                po = ByteCursor.Next(po);
+		                pos = ByteCursor.Next(pos);
 
-		                if(po.Value == '\n')
+		                if(pos.Value == '\n')
 		                {
-			                po = ByteCursor.Next(po);
+			                pos = ByteCursor.Next(pos);
                         }
 	                }
                     else
                     {
-    		            po = ByteCursor.Next(po);
+    		            pos = ByteCursor.Next(pos);
                     }
 
-                    if(ByteCursor.Reached(po , oEnd))
+                    if(ByteCursor.Reached(pos , end))
                     {
                         break;
                     }
-                    lineStart = po.Copy();
+                    lineStart = pos.Copy();
                 }
                 else
                 {
-	                po = ByteCursor.Next(po);
+	                pos = ByteCursor.Next(pos);
                 }		
             }	        
 
@@ -266,27 +266,27 @@ namespace EASendMail
             output = new ByteBuffer(source.Length + 20);
 
             bool isSpace = false;
-            ByteCursor iad = source.Copy();
+            ByteCursor pos = source.Copy();
             int len = source.Length;
 
-            ByteCursor iLen = ByteCursor.Advance(source.Copy(), len);
+            ByteCursor sourceEnd = ByteCursor.Advance(source.Copy(), len);
             if (mode == CanonicalizationMode.Relaxed)
             {
-                for (; iad < iLen;iad = ByteCursor.Next(iad))
+                for (; pos < sourceEnd;pos = ByteCursor.Next(pos))
                 {
-                    if (iad.Value != ' ' && iad.Value != '\t')
+                    if (pos.Value != ' ' && pos.Value != '\t')
                     {
                         if (isSpace)
                         {
                             isSpace = false;
 
                             // Output one space for linear-white-space while unfolding
-                            if ((iad.Value != '\r') && (iad.Value != '\n'))
+                            if ((pos.Value != '\r') && (pos.Value != '\n'))
                             {
                                 output.Append((byte)32);
                             }
                         }
-                        output.Append(iad.Value);
+                        output.Append(pos.Value);
                     }
                     else
                     {
@@ -303,65 +303,65 @@ namespace EASendMail
                 body = source.ToArray();
             }
 
-            iad = (ByteCursor)body;
-            ByteCursor iEndBuf = ByteCursor.Advance(iad.Copy(), len);
+            pos = (ByteCursor)body;
+            ByteCursor bodyEnd = ByteCursor.Advance(pos.Copy(), len);
             
-            ByteCursor iCur = iad.Copy();
+            ByteCursor lineStart = pos.Copy();
 
             output.Clear();
             ByteBuffer pendingLines = new ByteBuffer();
-            while (iad < iEndBuf)
+            while (pos < bodyEnd)
             {
-                if(iad.Value == '\r' || iad.Value == '\n')
+                if(pos.Value == '\r' || pos.Value == '\n')
                 {
-                    if(iCur != null && ByteCursor.Distance(iad , iCur) > 0)
+                    if(lineStart != null && ByteCursor.Distance(pos , lineStart) > 0)
                     {
-                        output.Append(iCur, ByteCursor.Distance(iad , iCur));
+                        output.Append(lineStart, ByteCursor.Distance(pos , lineStart));
                     }
 	                pendingLines.Append("\r\n");
-	                iCur = null;
+	                lineStart = null;
 
-	                if(iad.Value == '\r')
+	                if(pos.Value == '\r')
 	                {
-		                iad = ByteCursor.Next(iad);
+		                pos = ByteCursor.Next(pos);
 
-		                if(ByteCursor.Reached(iad , iEndBuf))
+		                if(ByteCursor.Reached(pos , bodyEnd))
                         {
                             break;
                         }
 
-		                if(iad.Value == '\n')
+		                if(pos.Value == '\n')
 		                {
-			                iad = ByteCursor.Next(iad);
+			                pos = ByteCursor.Next(pos);
                         }
 	                }
                     else
                     {
-		                iad = ByteCursor.Next(iad);
+		                pos = ByteCursor.Next(pos);
                     }
 
-                    if(ByteCursor.Reached(iad , iEndBuf))
+                    if(ByteCursor.Reached(pos , bodyEnd))
                     {
                         break;
                     }
 
-                    if(iad.Value != '\r' && iad.Value != '\n')
+                    if(pos.Value != '\r' && pos.Value != '\n')
                     {
                         output.Append(pendingLines);
                         pendingLines.Clear();
 
-                        iCur = iad.Copy();
+                        lineStart = pos.Copy();
                     }		
                 }
                 else
                 {
-                    iad = ByteCursor.Next(iad);
+                    pos = ByteCursor.Next(pos);
                 }
             }
 
-            if (iCur != null)
+            if (lineStart != null)
             {
-                output.Append(iCur, ByteCursor.Distance(iad , iCur));
+                output.Append(lineStart, ByteCursor.Distance(pos , lineStart));
             }
 
             if (output.Length == 0)
@@ -437,16 +437,16 @@ namespace EASendMail
 
             output = new ByteBuffer(array.Length + 20);
 
-            ByteCursor iad = array.Copy();
+            ByteCursor pos = array.Copy();
             int len = array.Length;
 
             if (mode == CanonicalizationMode.Relaxed)
             {
-                for (; iad.HasMore; iad = ByteCursor.Next(iad))
+                for (; pos.HasMore; pos = ByteCursor.Next(pos))
                 {
-                    if (iad.Value != ' ' && iad.Value != '\t')
+                    if (pos.Value != ' ' && pos.Value != '\t')
                     {
-                        output.Append(iad.Value);
+                        output.Append(pos.Value);
                     }
                 }
 
@@ -459,76 +459,76 @@ namespace EASendMail
                 body = array.ToArray();
             }
 
-            iad = (ByteCursor)body;
-            ByteCursor iEndBuf = ByteCursor.Advance(iad.Copy(), len);
+            pos = (ByteCursor)body;
+            ByteCursor bodyEnd = ByteCursor.Advance(pos.Copy(), len);
 
-            ByteCursor iCur = iad.Copy();
+            ByteCursor lineStart = pos.Copy();
 
             output.Clear();
             ByteBuffer pendingLines = new ByteBuffer();
 
-            bool isFoludAndUnfold = false;
-            while (iad < iEndBuf)
+            bool appendLineBreak = false;
+            while (pos < bodyEnd)
             {
-                if(iad.Value == '\r' || iad.Value == '\n')
+                if(pos.Value == '\r' || pos.Value == '\n')
                 {
-                    if(iCur != null && ByteCursor.Distance(iad , iCur) > 0)
+                    if(lineStart != null && ByteCursor.Distance(pos , lineStart) > 0)
                     {
-                        output.Append(iCur, ByteCursor.Distance(iad , iCur));
+                        output.Append(lineStart, ByteCursor.Distance(pos , lineStart));
                     }
 	                pendingLines.Append("\r\n");
-	                iCur = null;
+	                lineStart = null;
 
-	                if(iad.Value == '\r')
+	                if(pos.Value == '\r')
 	                {
-		                iad = ByteCursor.Next(iad);
+		                pos = ByteCursor.Next(pos);
 
-		                if(ByteCursor.Reached(iad , iEndBuf))
+		                if(ByteCursor.Reached(pos , bodyEnd))
                         {
                             break;
                         }
 
-		                if(iad.Value == '\n')
+		                if(pos.Value == '\n')
 		                {
-			                iad = ByteCursor.Next(iad);
+			                pos = ByteCursor.Next(pos);
                         }
 	                }
                     else
                     {
-		                iad = ByteCursor.Next(iad);
+		                pos = ByteCursor.Next(pos);
                     }
 
-                    if(ByteCursor.Reached(iad , iEndBuf))
+                    if(ByteCursor.Reached(pos , bodyEnd))
                     {
                         break;
                     }
 
-                    if(iad.Value != '\r' && iad.Value != '\n')
+                    if(pos.Value != '\r' && pos.Value != '\n')
                     {
-                        isFoludAndUnfold = true;
+                        appendLineBreak = true;
                         output.Append(pendingLines);
                         pendingLines.Clear();
 
-                        iCur = iad.Copy();
+                        lineStart = pos.Copy();
                     }		
                 }
                 else
                 {
-                    iad = ByteCursor.Next(iad);
+                    pos = ByteCursor.Next(pos);
                 }
             }
 
-            if (iCur != null)
+            if (lineStart != null)
             {
-                output.Append(iCur,  ByteCursor.Distance(iad , iCur));
+                output.Append(lineStart,  ByteCursor.Distance(pos , lineStart));
             }
 
             if (output.Length > 0)
             {
-                isFoludAndUnfold = true;
+                appendLineBreak = true;
             }
             
-            if (isFoludAndUnfold)
+            if (appendLineBreak)
             {
                 output.Append("\r\n");
             }
@@ -556,13 +556,13 @@ namespace EASendMail
 	        int i;
 	        int len;
 
-	        ByteCursor oCur = header;
+	        ByteCursor cursor = header;
 
 	        name = "";
 	        value = "";
 	        len = 0;
 
-	        while(MimeUtils.ReadHeaderByIndex(oCur.Copy(),ref name, ref value, 0 , ref len))
+	        while(MimeUtils.ReadHeaderByIndex(cursor.Copy(),ref name, ref value, 0 , ref len))
 	        {
 		        for(index = headerNames.Length, i = 0; i <index; i++)
 		        {
@@ -573,7 +573,7 @@ namespace EASendMail
 				        signedHeaders = signedHeaders + ":";
 				        byte[] aBuf1 = new byte[len];
 
-				        System.Buffer.BlockCopy(oCur.Buffer, oCur.Offset , aBuf1, 0,  len);
+				        System.Buffer.BlockCopy(cursor.Buffer, cursor.Offset , aBuf1, 0,  len);
 		
 
 				        if(mode == CanonicalizationMode.Simple)
@@ -582,20 +582,19 @@ namespace EASendMail
 				        }
 				        else
 				        {
-					        byte[] aBuf2 = aBuf1;
-					        ByteBuffer oTempBuf1 = UnfoldLines(aBuf2);
+					        ByteBuffer oTempBuf1 = UnfoldLines(aBuf1);
 					        ByteBuffer oTempBuf2 = new ByteBuffer();
 					        oTempBuf2.Append(name1);
 					        oTempBuf2.Append(":");
-                            ByteCursor aCur = (ByteCursor)oTempBuf1.ToArray();
-                            aCur = ByteCursor.Advance(aCur, name1.Length);
+                            ByteCursor valueStart = (ByteCursor)oTempBuf1.ToArray();
+                            valueStart = ByteCursor.Advance(valueStart, name1.Length);
                             // skip ":" and space
-                            while(aCur.Value == ':' || aCur.Value == ' ' || aCur.Value == '\t')
+                            while(valueStart.Value == ':' || valueStart.Value == ' ' || valueStart.Value == '\t')
 						    {
-							    aCur = ByteCursor.Next(aCur);
+							    valueStart = ByteCursor.Next(valueStart);
 						    }
 					
-					        oTempBuf1 = CompressWhitespace(aCur.ToArray());
+					        oTempBuf1 = CompressWhitespace(valueStart.ToArray());
 				
 					        oTempBuf2.Append(oTempBuf1);
 						
@@ -604,9 +603,9 @@ namespace EASendMail
 			        }
 		        }	
 
-		        oCur = ByteCursor.Advance(oCur , len);
+		        cursor = ByteCursor.Advance(cursor , len);
 
-		        if(ByteCursor.CompareBytes(oCur, "\r\n", 2) == 0)
+		        if(ByteCursor.CompareBytes(cursor, "\r\n", 2) == 0)
 		        {
 			        break;
 		        }
@@ -646,9 +645,9 @@ namespace EASendMail
             string value = "";
             int len = 0;
 
-            ByteCursor oCur = header;
+            ByteCursor cursor = header;
 
-            while(MimeUtils.ReadHeaderByIndex(oCur.Copy(),ref name, ref value, 0 , ref len))
+            while(MimeUtils.ReadHeaderByIndex(cursor.Copy(),ref name, ref value, 0 , ref len))
 	        {
 		        for(int i=0, iCount = headerNames.Length; i <iCount; i++)
 		        {
@@ -658,7 +657,7 @@ namespace EASendMail
 				        signedHeaders = signedHeaders + ":";
 				        byte[] aBuf1 = new byte[len];
                     
-				        System.Buffer.BlockCopy(oCur.Buffer, oCur.Offset , aBuf1, 0,  len);
+				        System.Buffer.BlockCopy(cursor.Buffer, cursor.Offset , aBuf1, 0,  len);
 		
 				        if(mode == CanonicalizationMode.Simple)
 				        {
@@ -674,9 +673,9 @@ namespace EASendMail
 			        }
 		        }
 
-                oCur = ByteCursor.Advance(oCur, len);
+                cursor = ByteCursor.Advance(cursor, len);
 
-		        if(ByteCursor.CompareBytes(oCur, "\r\n", 2) == 0)
+		        if(ByteCursor.CompareBytes(cursor, "\r\n", 2) == 0)
 		        {
 			        break;
 		        }

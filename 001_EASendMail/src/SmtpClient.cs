@@ -62,7 +62,7 @@ namespace EASendMail
         /// </summary>
         public void SendMail(SmtpServer server, SmtpMail mail)
         {
-            byte[] data = mail.u_EncodedContent(ServerProtocol.SMTP);
+            byte[] data = mail.GetEncodedContent(ServerProtocol.SMTP);
             if (server != null && server.Server.Length > 0)
             {
                 SendMail(server, mail, mail.Recipients, data);
@@ -130,7 +130,7 @@ namespace EASendMail
                 PipeClient.PipePacket reply = client.ReadPacket();
                 if (reply.Header.Kind != PipeClient.PacketKind.Ack)
                 {
-                    throw new System.Exception(reply.data);
+                    throw new System.Exception(reply.Data);
                 }
             }
             finally

@@ -90,7 +90,7 @@ namespace EASendMail
         /// <summary>
         /// The whole RFC 5322 message
         /// </summary>
-        public byte[] u_EncodedContent(ServerProtocol protocol)
+        public byte[] GetEncodedContent(ServerProtocol protocol)
         {
             string hostName = MimeUtils.GetLocalHostName();
 

@@ -57,12 +57,12 @@ namespace EASendMail.Tests
         {
             SmtpMail mail = SmtpMailTests.NewMail(html: "<p>signed</p>");
             mail.From.Certificate = TestCertificates.Load();
-            MimeMessage message = SmtpMailTests.Parse(mail.u_EncodedContent(ServerProtocol.SMTP));
+            MimeMessage message = SmtpMailTests.Parse(mail.GetEncodedContent(ServerProtocol.SMTP));
             Assert.Equal("Grüße aus Köln", message.Subject);
             var signed = (MultipartSigned)message.Body;
             Assert.Equal("application/pkcs7-signature", signed.ContentType.Parameters["protocol"]);
             Assert.Equal("sha1", signed.ContentType.Parameters["micalg"].ToLower());
-            var bodyStart = Encoding.UTF8.GetString(mail.u_EncodedContent(ServerProtocol.SMTP));
+            var bodyStart = Encoding.UTF8.GetString(mail.GetEncodedContent(ServerProtocol.SMTP));
             MimeEntity content = Verify(Encoding.UTF8.GetBytes(bodyStart.Substring(bodyStart.IndexOf("Content-Type: multipart/signed"))));
             Assert.Equal("<p>signed</p>", ((Multipart)content).OfType<TextPart>().Last().Text);
         }
@@ -72,19 +72,19 @@ namespace EASendMail.Tests
         {
             SmtpMail mail = SmtpMailTests.NewMail(text: "secret");
             ((MailAddress)mail.Recipients[0]).Certificate = Public(TestCertificates.Recipient);
-            MimeMessage message = SmtpMailTests.Parse(mail.u_EncodedContent(ServerProtocol.SMTP));
+            MimeMessage message = SmtpMailTests.Parse(mail.GetEncodedContent(ServerProtocol.SMTP));
             Assert.Equal("to@a.test", message.To.Mailboxes.Single().Address);
             var inner = MimeEntity.Load(new MemoryStream(Decrypt(message.Body)));
             Assert.Equal("secret", ((Multipart)inner).OfType<TextPart>().Single().Text);
 
             mail.From.Certificate = TestCertificates.Load();
-            message = SmtpMailTests.Parse(mail.u_EncodedContent(ServerProtocol.SMTP));
+            message = SmtpMailTests.Parse(mail.GetEncodedContent(ServerProtocol.SMTP));
             var signedContent = Verify(Decrypt(message.Body));
             Assert.Equal("secret", ((Multipart)signedContent).OfType<TextPart>().Single().Text);
 
             mail.From.Certificate = new Certificate();
             mail.Recipients.Add("other@b.test");
-            message = SmtpMailTests.Parse(mail.u_EncodedContent(ServerProtocol.SMTP));
+            message = SmtpMailTests.Parse(mail.GetEncodedContent(ServerProtocol.SMTP));
             Assert.Equal("secret", message.TextBody);
         }
     }
@@ -109,7 +109,7 @@ namespace EASendMail.Tests
         {
             SmtpMail mail = SmtpMailTests.NewMail(text: text);
             mail.Headers.ReplaceHeader("X-DK-File", Settings(settings));
-            return mail.u_EncodedContent(ServerProtocol.SMTP);
+            return mail.GetEncodedContent(ServerProtocol.SMTP);
         }
 
         static bool Verify(byte[] raw)

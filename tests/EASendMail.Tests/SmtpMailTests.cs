@@ -61,7 +61,7 @@ namespace EASendMail.Tests
             SmtpMail mail = NewMail(text: "Plain ü", html: "<b>bold</b>", attachment: new byte[] { 0, 1, 2, 255 });
             mail.Headers.ReplaceHeader("Bcc", "hidden@b.test");
             mail.Headers.ReplaceHeader("To", "Zoë <to@a.test>");
-            byte[] data = mail.u_EncodedContent(ServerProtocol.SMTP);
+            byte[] data = mail.GetEncodedContent(ServerProtocol.SMTP);
             Assert.Contains("\r\nTo: \"=?utf-8?B?", Encoding.ASCII.GetString(data));
             MimeMessage message = Parse(data);
             Assert.Equal("Grüße aus Köln", message.Subject);
@@ -80,7 +80,7 @@ namespace EASendMail.Tests
             file.Content.DecodeTo(bytes);
             Assert.Equal(new byte[] { 0, 1, 2, 255 }, bytes.ToArray());
 
-            MimeMessage exchange = Parse(mail.u_EncodedContent(ServerProtocol.ExchangeEWS));
+            MimeMessage exchange = Parse(mail.GetEncodedContent(ServerProtocol.ExchangeEWS));
             Assert.Equal("hidden@b.test", exchange.Bcc.Mailboxes.Single().Address);
         }
 
@@ -90,7 +90,7 @@ namespace EASendMail.Tests
             SmtpMail mail = UncheckedMail();
             mail.From = "from@a.test";
             mail.UnencodeContent = Encoding.UTF8.GetBytes("only text é");
-            string text = Encoding.UTF8.GetString(mail.u_EncodedContent(ServerProtocol.SMTP));
+            string text = Encoding.UTF8.GetString(mail.GetEncodedContent(ServerProtocol.SMTP));
             Assert.Contains("Content-Transfer-Encoding: quoted-printable\r\n", text);
             Assert.Equal("only text é\n", Parse(Encoding.UTF8.GetBytes(text)).TextBody);
         }
