@@ -111,7 +111,7 @@ namespace EASendMail
 
             string sep = _szSeparator;
             string chs = "\"<> \t\r\n";
-            bool bAquote = false;
+            bool inQuote = false;
             char[] seps = sep.ToCharArray();
             char[] chss = chs.ToCharArray();
 
@@ -138,10 +138,10 @@ namespace EASendMail
                     char c = value[curpos];
                     if (c == '\"')
                     {
-                        bAquote = !bAquote;
+                        inQuote = !inQuote;
                     }
 
-                    if (!bAquote && c != '\"')
+                    if (!inQuote && c != '\"')
                     {
                         name = value.Substring(startpos, curpos - startpos);
 
@@ -884,20 +884,20 @@ namespace EASendMail
                     {
                         String charset = "";
                         m_name = MimeUtils.DecodeEncodedWords((ByteCursor)m_name, Charset, ref charset);
-                        int iindex = m_name.LastIndexOfAny("/\\".ToCharArray());
-                        if (iindex != -1)
+                        int slash = m_name.LastIndexOfAny("/\\".ToCharArray());
+                        if (slash != -1)
                         {
-                            m_name = m_name.Substring(iindex + 1);
+                            m_name = m_name.Substring(slash + 1);
                         }
                     }
 
                     m_name = m_name.Trim(" \t\r\n".ToCharArray());
 
-                    int postion = 0;
+                    int position = 0;
 
-                    while ((postion = m_name.IndexOfAny(":<>?*|\\/\"".ToCharArray())) != -1)
+                    while ((position = m_name.IndexOfAny(":<>?*|\\/\"".ToCharArray())) != -1)
                     {
-                        m_name = m_name.Replace(m_name[postion], '_');
+                        m_name = m_name.Replace(m_name[position], '_');
                     }
                 }
                 return m_name;
@@ -910,9 +910,9 @@ namespace EASendMail
                     throw new NullReferenceException();
                 }
 
-                char[] seperator = { '\\', '/' };
+                char[] separators = { '\\', '/' };
 
-                int index = value.LastIndexOfAny(seperator);
+                int index = value.LastIndexOfAny(separators);
 
                 if (index == -1)
                 {
