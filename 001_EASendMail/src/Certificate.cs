@@ -196,8 +196,7 @@ namespace EASendMail
                 {
                     sbThumb.Append(sha1Thumb[i].ToString("x2"));
                 }
-                string sThumb = sbThumb.ToString();
-                return sThumb;
+                return sbThumb.ToString();
 			}
 		}
 

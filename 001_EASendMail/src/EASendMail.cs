@@ -465,7 +465,7 @@ namespace EASendMail
                         hashstr = "2.16.840.1.101.3.4.2.3";
                         break;
                     case SignatureHashAlgorithmType.MD5:
-                        hashstr = "1.2.840.113549.2.5";
+                        hashstr = CryptoInterop.Md5Oid;
                         break;
                     default:
                         hashstr = "SHA1";

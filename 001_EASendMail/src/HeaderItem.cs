@@ -35,8 +35,7 @@ namespace EASendMail
 
 		public static implicit operator HeaderItem(string v)
 		{
-			HeaderItem item = new HeaderItem(v);
-			return item;
+			return new HeaderItem(v);
 		}
 
 		/// <summary>
@@ -136,8 +135,7 @@ namespace EASendMail
 
 		public HeaderItem Copy()
 		{
-			HeaderItem oItem = new HeaderItem(HeaderKey,HeaderValue,m_bShowAnyway);
-			return oItem;
+			return new HeaderItem(HeaderKey,HeaderValue,m_bShowAnyway);
 		}
 
 		private bool m_bShowAnyway = false;

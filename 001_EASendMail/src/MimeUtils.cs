@@ -1629,8 +1629,7 @@ internal sealed class MimeUtils {
 
         uint low = (uint)now;
 
-        string gid = string.Format("{0}_{1}@{2}", low, iOffset.ToString("d10"), hostName);
-        return gid;
+        return string.Format("{0}_{1}@{2}", low, iOffset.ToString("d10"), hostName);
     }
 
     public static string CombineUrlOrPath(string strSubFolder, string strRootFolder)

@@ -175,8 +175,7 @@ namespace EASendMail
             sb.Append(string.Format("alias=\"{0}\";\r\n\t", server.Alias));
             sb.Append(string.Format("drafts=\"{0}\";\r\n", server.Drafts));
 
-            byte[] serverData = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
-            return serverData;
+            return System.Text.Encoding.UTF8.GetBytes(sb.ToString());
         }
 
         /// <summary>

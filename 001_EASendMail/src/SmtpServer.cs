@@ -63,8 +63,7 @@ namespace EASendMail
 
         public static implicit operator SmtpServer(string str)
         {
-            SmtpServer smtpServer = new SmtpServer(str);
-            return smtpServer;
+            return new SmtpServer(str);
         }
 
         public bool PIPELINING
